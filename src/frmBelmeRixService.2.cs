@@ -1,19 +1,14 @@
 using System;
+using GarvaRen.Class;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using GarvaRen.ServiceReference1;
 using System.ServiceModel;
 using System.Data;
-using GarvaRen.HLSRx;
-using GarvaRen.HLSRx.Script;
-using HLSIntHost.HL7MesTypes;
 using System.Drawing;
 using System.Drawing.Imaging;
-using GarvaRen.VendorRequisitionReference;
 using Amazon.S3.Model;
 using Amazon.S3;
-using Amazon.S3.Transfer;
-using Amazon.Runtime;
 using Newtonsoft.Json;
 namespace GarvaRen
 {

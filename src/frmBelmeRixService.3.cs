@@ -1,15 +1,13 @@
 using System;
+using GarvaRen.Class;
 using System.ComponentModel;
 using System.Data;
 using System.Windows.Forms;
 using System.IO;
 using System.Web;
 using System.Management;
-using HLS.PMP.HL7;
-using HLS.HLSeven;
 using System.ServiceModel;
 using GarvaRen.ServiceReference1;
-using HLSPMPCon2010;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Configuration;
@@ -18,7 +16,6 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 
 using Amazon.S3;
-using Amazon.S3.Transfer;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 

@@ -1,4 +1,5 @@
 using System;
+using GarvaRen.Class;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics.Eventing.Reader;

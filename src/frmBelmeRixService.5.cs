@@ -1,4 +1,5 @@
 using System;
+using GarvaRen.Class;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
@@ -14,20 +15,11 @@ using System.Net.NetworkInformation;
 using System.Security;
 using System.Net.Mail;
 using System.Net;
-using HLS.InterStore.InterStoreProcess;
-using HLS.HL7;
-using LMHDB;
 using IVR;
 using System.Linq;
-using RestSharp;
 using Newtonsoft.Json;
 using Amazon;
-using Amazon.QuickSight.Model;
-using Amazon.Runtime;
-using AWS_Payment;
 using HLS.PMP;
-using LibPMP.PMPXml;
-using ProxyAccepter;
 
 namespace GarvaRen
 {

@@ -1,19 +1,16 @@
 using System;
+using GarvaRen.Class;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
-using GenerateCommunicationLog;
 
-using GlobalDirectories.Directories;
 using GlobalData;
 using System.Net;
-using GARLADOR.InterStore;
 using Newtonsoft.Json;
 using IVR;
 using System.IO;
 
-using GARLADORBillingService;
 
 
 using System.ServiceModel;
@@ -23,7 +20,6 @@ using System.Management;
 using System.Xml;
 
 
-using GARLADOR.HLSeven;
 
 namespace GarvaRen
 {

@@ -1,4 +1,5 @@
 using System;
+using GarvaRen.Class;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -9,8 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
-using IVRLibrary;
-using PMSInerface;
 using System.Diagnostics;
 
 

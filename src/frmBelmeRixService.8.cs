@@ -408,6 +408,7 @@ namespace GarvaRen
                     int ScriptProbufferSize = 0;
                     byte[] buffer = new byte[10025];
                     ScriptProbufferSize = ((TcpClient)ScriptProClientSocket).ReceiveBufferSize;
+                    if (ScriptProbufferSize <= 0 || ScriptProbufferSize > buffer.Length) ScriptProbufferSize = buffer.Length;
                     ScriptProNetworkStream.Read(buffer, 0, ScriptProbufferSize);
                     string clientData = System.Text.Encoding.ASCII.GetString(buffer);
                     data = clientData ?? "";

@@ -12,10 +12,12 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using GlobalData;
 using GarvaRen.ServiceReference1;
+using Message = GarvaRen.ServiceReference1.Message;
+using GarvaRen.Class;
 using System.Linq;
-using static GarvaRen.JSONclass;
-using static GarvaRen.ProssClasses;
 #endregion
+namespace GarvaRen
+{
 public partial class frmBelmeRixService : Form, IHLSServiceCallback
 {
     public void OnLoad()
@@ -701,4 +703,5 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
 
 
+}
 }

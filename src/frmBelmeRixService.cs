@@ -1,4 +1,5 @@
 using System;
+using GarvaRen.Class;
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
@@ -16,16 +17,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
 using System.Web.Script.Serialization;
 using System.ServiceModel;
-using HL7;
 using Amazon;
 using Amazon.S3;
 using System.Data.SqlClient;
 using static GarvaRen.frmBelmeRixService;
-using OfficeOpenXml;
-using Amazon.SecurityToken;
-using Amazon.SecurityToken.Model;
 using IVR;
-using HTTP = HL7.HTTP;
 
 namespace GarvaRen
 {
@@ -44,6 +40,7 @@ namespace GarvaRen
                     int bytesRead = 0;
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(YardiClientSocket)).ReceiveBufferSize;
+                    if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
                     nwStreamYardi.Read(bytesToRead, 0, bytesRead);
                     string Recv = Encoding.ASCII.GetString(bytesToRead);
                     chk = Recv ?? "";
@@ -87,6 +84,7 @@ namespace GarvaRen
                     int bytesRead = 0;
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(QulickMarClientSocket)).ReceiveBufferSize;
+                    if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
                     nwStreamQuickmar.Read(bytesToRead, 0, bytesRead);
                     string Recv = Encoding.ASCII.GetString(bytesToRead);
                     chk = Recv ?? "";
@@ -645,7 +643,34 @@ namespace GarvaRen
                     MemoryManagement.FlushMemory();
                 }
 
-                
+                UpdateBarcode();
+
+                try
+                {
+                    DataTable dtMedispan = DB.GetData("select top 1 MedispanUpdateDate from RX_Pharmacy");
+                    if (dtMedispan.Rows.Count > 0)
+                    {
+                        MemoryManagement.FlushMemory();
+                        if (dtMedispan.Rows[0]["MedispanUpdateDate"].ToString().Trim() == "")
+                            SaveMedispanPriceDataToDrugDB(true);
+                        else if (Convert.ToDateTime(dtMedispan.Rows[0]["MedispanUpdateDate"]).Date < DateTime.Now.Date)
+                            SaveMedispanPriceDataToDrugDB(false);
+                        MemoryManagement.FlushMemory();
+                    }
+                }
+                catch { }
+
+                FromTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 21, 0, 0);
+                EndTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 23, 0, 0);
+                dt = DateTime.Now;
+                if (dt > FromTime && dt < EndTime && PDMPUploadDate != DateTime.Now.Date)
+                {
+                    PDMPUploadDate = DateTime.Now.Date;
+                    MemoryManagement.FlushMemory();
+                    UploadPDMPReport(false);
+                    MemoryManagement.FlushMemory();
+                }
+
                 try
                 {
                     FromTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 23, 30, 0);
