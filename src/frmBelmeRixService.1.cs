@@ -205,9 +205,9 @@ namespace GarvaRen
                 DB.ExecuteQuery("insert into Rx_EmarReceivedMsg(ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType) values(@msg,@ack,getdate(),@version,@id,@type)",
                     new SqlParameter("@msg", msg.Trim()),
                     new SqlParameter("@ack", outmsg),
-                    new SqlParameter("@version", msh.Length > 11 ? msh[11] : ""),
-                    new SqlParameter("@id", msh.Length > 9 ? msh[9] : ""),
-                    new SqlParameter("@type", msh.Length > 8 ? msh[8] : ""));
+                    new SqlParameter("@version", TransactionFunction.Field(msh, 11)),
+                    new SqlParameter("@id", TransactionFunction.Field(msh, 9)),
+                    new SqlParameter("@type", TransactionFunction.Field(msh, 8)));
             }
             catch (Exception ex)
             {

@@ -94,7 +94,8 @@ namespace IVR
                 .FirstOrDefault() ?? new string[0];
         }
 
-        private static string Field(string[] fields, int index)
+        /// <summary>Field index of a segment ReadSegment gave, or "" where it has none.</summary>
+        public static string Field(string[] fields, int index)
         {
             return index < fields.Length ? fields[index] : "";
         }
