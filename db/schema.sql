@@ -57,7 +57,7 @@ create table rx_drug (RecordID int identity(1,1) primary key, NDC_ProductID varc
     Acquisition_Cost varchar(20) null, Drug_AWP varchar(20) null, Fed_Mec_Price varchar(20) null,
     Direct_Price varchar(20) null, AWPUpdatedDate datetime null, UpdateAWPOnline int null,
     McKessonItemNo varchar(50) null, CardinalItemNo varchar(50) null, Active_Drug int null,
-    Drug_Name varchar(200) null, DrugClass varchar(10) null);
+    Drug_Name varchar(200) null, RxControlClass varchar(10) null);
 
 create table pos_oneclickitem (Recordid int identity(1,1) primary key, UnitAcqCost varchar(20) null,
     Price varchar(20) null, NDC varchar(20) null, UPC varchar(20) null, BarCode varchar(50) null,
@@ -192,7 +192,7 @@ GO
 create view RXv_Process as
 select rx.RecordID Recordid, rx.rxsearchid RxsearchID, rx.RxPrintID rxprintid, rx.fill_date, rx.Written_Date,
     rx.refills, rx.RxRefillID, rx.QtyFilled, rx.Days, rx.PatientID, rx.PrescriberID, rx.DrugID, rx.Status status,
-    rx.rxstatus, rx.PendingStatus, dr.Drug_Name drug_name, dr.DrugClass RxControlClass,
+    rx.rxstatus, rx.PendingStatus, dr.Drug_Name drug_name, dr.RxControlClass,
     pa.LName + ', ' + pa.FName patientname, pr.Lname + ', ' + pr.Fname prescribername, pr.Lname prlname,
     pr.DEA_Number
 from rx_process rx

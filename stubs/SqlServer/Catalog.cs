@@ -186,12 +186,13 @@ namespace SqlServer
             return result;
         }
 
-        /// <summary>isnull(col, ...) col keeps the column's type, as in SQL Server: the declared type
-        /// of a column of that name in the tables the statement names.</summary>
+        /// <summary>isnull(col, default) [as] col keeps the column's type, as in SQL Server: the
+        /// declared type of a column of that name in the tables the statement names.</summary>
         string Declared(string column, List<Token> statement)
         {
             string text = string.Join("", statement.Select(t => t.Kind == Kind.Name ? t.Identifier : t.Text));
-            if (!Regex.IsMatch(text, @"isnull\s*\(\s*(\w+\.)?" + Regex.Escape(column) + @"\s*,", RegexOptions.IgnoreCase)) return null;
+            string name = Regex.Escape(column);
+            if (!Regex.IsMatch(text, @"isnull\s*\(\s*(\w+\.)?" + name + @"\s*,[^()]*\)\s*(as\s+)?'?" + name + @"\b", RegexOptions.IgnoreCase)) return null;
             foreach (Token word in TSql.Words(statement))
             {
                 Dictionary<string, string> columns;
