@@ -84,7 +84,8 @@ namespace SqlServer
                         else results.Add(new Result { Count = Math.Max(0, reader.RecordsAffected) });
                     }
                 }
-                if (TSql.Words(statement)[0].Is("create") || TSql.Words(statement)[0].Is("alter") || TSql.Words(statement)[0].Is("drop")) tables = null;
+                Token verb = TSql.Words(statement)[0];
+                if (verb.Is("create") || verb.Is("alter") || verb.Is("drop")) tables = null;
             }
         }
 

@@ -161,7 +161,8 @@ namespace SqlServer
                         size = string.Join("", definition.Skip(2).Take(rest - 2).Select(t => t.Text));
                         if (size.ToLowerInvariant() == "(max)") size = "";
                     }
-                    sql.Append(definition[0].Text + " t_" + type + size + " " + new Rewriter(Spaced(definition.Skip(rest))).Range(0, Spaced(definition.Skip(rest)).Count));
+                    List<Token> constraints = Spaced(definition.Skip(rest));
+                    sql.Append(definition[0].Text + " t_" + type + size + " " + new Rewriter(constraints).Range(0, constraints.Count));
                     if (CharTypes.Contains(type)) sql.Append(" COLLATE NOCASE");
                 }
             }
