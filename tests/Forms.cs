@@ -1,4 +1,8 @@
+using System.Configuration;
+using System.Configuration.Internal;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using GarvaRen;
 using Xunit;
@@ -11,6 +15,18 @@ namespace GarvaRen.Tests
     /// <summary>The form as Program.Main makes and shows it, and its private parts.</summary>
     public static class Forms
     {
+        static Forms()
+        {
+            // The configuration system Mono's System.Web installs once a SOAP client loads it reads
+            // the entry assembly's settings, and the test host has none. Let it install, then put
+            // back the one that reads the program's settings, as they stay in the program itself.
+            ConfigurationManager.AppSettings.Get(0);
+            FieldInfo system = typeof(ConfigurationManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic).First(f => f.FieldType == typeof(IInternalConfigSystem));
+            object settings = system.GetValue(null);
+            RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+            system.SetValue(null, settings);
+        }
+
         public static frmBelmeRixService Start()
         {
             frmBelmeRixService form = new frmBelmeRixService();
