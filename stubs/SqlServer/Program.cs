@@ -388,7 +388,8 @@ namespace SqlServer
         public byte[] ToArray() { return data.ToArray(); }
     }
 
-    /// <summary>Reads RPC parameters: their TYPE_INFO and values, as SqlClient sends them.</summary>
+    /// <summary>Reads RPC parameters as SqlClient sends the program's: int, bit, float, datetime,
+    /// (n)varchar and varbinary, with their TYPE_INFO.</summary>
     public class TdsReader
     {
         readonly byte[] data;
@@ -411,11 +412,7 @@ namespace SqlServer
             byte type = Byte();
             switch (type)
             {
-                case 0x30: return (long)Byte();
-                case 0x34: return (long)BitConverter.ToInt16(Take(2), 0);
-                case 0x38: return (long)BitConverter.ToInt32(Take(4), 0);
-                case 0x7F: return BitConverter.ToInt64(Take(8), 0);
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24:
+                case 0x26: case 0x68: case 0x6D: case 0x6F:
                     {
                         Byte();
                         int length = Byte();
@@ -424,37 +421,7 @@ namespace SqlServer
                         if (type == 0x26) return length == 1 ? b[0] : length == 2 ? BitConverter.ToInt16(b, 0) : length == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
                         if (type == 0x68) return (long)b[0];
                         if (type == 0x6D) return length == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                        if (type == 0x6F) return TdsDate(BitConverter.ToInt32(b, 0), BitConverter.ToUInt32(b, 4) / 300.0);
-                        if (type == 0x6E) return (length == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32 | BitConverter.ToUInt32(b, 4))) / 10000.0;
-                        return new Guid(b).ToString();
-                    }
-                case 0x6A: case 0x6C:
-                    {
-                        Byte(); Byte();
-                        int scale = Byte();
-                        int length = Byte();
-                        if (length == 0) return null;
-                        byte[] b = Take(length);
-                        decimal magnitude = 0;
-                        for (int i = length - 1; i >= 1; i--) magnitude = magnitude * 256 + b[i];
-                        return (double)((b[0] == 1 ? 1 : -1) * magnitude / (decimal)Math.Pow(10, scale));
-                    }
-                case 0x28:
-                    {
-                        if (Byte() == 0) return null;
-                        byte[] b = Take(3);
-                        return Catalog.FormatDate(new DateTime(1, 1, 1).AddDays(b[0] | b[1] << 8 | b[2] << 16));
-                    }
-                case 0x2A:
-                    {
-                        int scale = Byte();
-                        int length = Byte();
-                        if (length == 0) return null;
-                        byte[] b = Take(length);
-                        long time = 0;
-                        for (int i = length - 4; i >= 0; i--) time = time * 256 + b[i];
-                        int day = b[length - 3] | b[length - 2] << 8 | b[length - 1] << 16;
-                        return Catalog.FormatDate(new DateTime(1, 1, 1).AddDays(day).AddTicks(time * (long)Math.Pow(10, 7 - scale)));
+                        return TdsDate(BitConverter.ToInt32(b, 0), BitConverter.ToUInt32(b, 4) / 300.0);
                     }
                 case 0xE7: case 0xA7: case 0xEF: case 0xAF: case 0xA5: case 0xAD:
                     {

@@ -248,11 +248,6 @@ namespace SqlServer
                         if (t[count].Is("(")) { limit = Range(count + 1, Match(t, count)); i = Match(t, count); }
                         else { limit = t[count].Text; i = count; }
                     }
-                    else if (token.Is("union") && limit != null)
-                    {
-                        sql.Append(" LIMIT " + limit + " union");
-                        limit = null;
-                    }
                     else if (token.Is("+") && ((next < to && t[next].Kind == Kind.Str) || (Previous(i) >= 0 && t[Previous(i)].Kind == Kind.Str)))
                         sql.Append("||");
                     else if (token.Kind == Kind.Str)
