@@ -1,5 +1,8 @@
+using System;
 using System.Configuration;
 using System.Configuration.Internal;
+using System.Data;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -25,6 +28,20 @@ namespace GarvaRen.Tests
             object settings = system.GetValue(null);
             RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
             system.SetValue(null, settings);
+        }
+
+        /// <summary>The central database of the central-services stand-in.</summary>
+        public const string CentralDatabase = "Data Source=127.0.0.1,1433;Initial Catalog=Central;User ID=sa;Password=GarvaRen1;Connect Timeout=5;Enlist=false";
+
+        public static DataTable Central(string query)
+        {
+            return DB.GetData(query, CentralDatabase);
+        }
+
+        /// <summary>A file the stand-ins write in the run folder (tests/run sets RUN).</summary>
+        public static string RunFile(string name)
+        {
+            return Path.Combine(Environment.GetEnvironmentVariable("RUN") ?? "run", name);
         }
 
         public static frmBelmeRixService Start()
