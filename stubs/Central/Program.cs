@@ -20,6 +20,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -40,6 +41,8 @@ namespace Central
 
             ServiceHost host = new ServiceHost(typeof(HLSService));
             host.AddServiceEndpoint(typeof(IHLSService), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + args[0] + "/HLSService");
+            // Every pharmacy keeps its session open: more than the default few at a time.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1000, MaxConcurrentCalls = 1000, MaxConcurrentInstances = 1000 });
             host.Open();
 
             HttpListener listener = new HttpListener();
