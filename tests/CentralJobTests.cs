@@ -28,11 +28,6 @@ namespace GarvaRen.Tests
             return ((NotifyIcon)Forms.Field(form, "ntBelmeRixService")).Text;
         }
 
-        static object Value(string query)
-        {
-            return DB.GetData(query).Rows[0][0];
-        }
-
         // Mono's duplex client takes its whole close timeout (a minute) to close: Disconnect is
         // clicked once.
         [Fact]
@@ -99,8 +94,8 @@ namespace GarvaRen.Tests
             // McKesson's cost is per pack of the vendor's size: 3.00 x 1 x 2 for two, 3.00 each.
             DataRow item = DB.GetData("select Price, UnitAcqCost, McKessoItemNo from pos_oneclickitem").Rows[0];
             Assert.Equal(new object[] { "4.99", "3.00", "M-2" }, item.ItemArray);
-            Assert.Equal(2, (int)Value("select count(*) from sup_vendordrugpricedetail where updated=1"));
-            Assert.Equal(DateTime.Today.AddDays(1), ((DateTime)Value("select AutoDrugPriceDate from rx_countrx")).Date);
+            Assert.Equal(2, (int)Forms.Value("select count(*) from sup_vendordrugpricedetail where updated=1"));
+            Assert.Equal(DateTime.Today.AddDays(1), ((DateTime)Forms.Value("select AutoDrugPriceDate from rx_countrx")).Date);
             Assert.Equal(new object[] { "C1001", "C1001", "C1001" }, Forms.Central("select customeraccountnumber from sup_vendordrugpricedetail where IsSentToClient=1").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
         }
 
@@ -121,8 +116,8 @@ namespace GarvaRen.Tests
                 {
                     Forms.Call(form, "DatabaseUpdate_Automatic");
 
-                    Assert.Equal("F200", Value("select EzMarFacilityID from RX_Pharmacy"));
-                    Assert.Equal("McKesson", Value("select VendorName from rx_vendor"));
+                    Assert.Equal("F200", Forms.Value("select EzMarFacilityID from RX_Pharmacy"));
+                    Assert.Equal("McKesson", Forms.Value("select VendorName from rx_vendor"));
                 }
                 finally
                 {
@@ -182,7 +177,7 @@ namespace GarvaRen.Tests
             DataTable allergyClasses = DB.GetData("select ALLERGY_CLASS_ID, update_date from LEXI_ALLERGY_CLASS order by ALLERGY_CLASS_ID");
             Assert.Equal(new object[] { "a1", "a2" }, allergyClasses.Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
             Assert.Equal(DateTime.Today, ((DateTime)allergyClasses.Rows[0][1]).Date);
-            Assert.Equal("x1", Value("select DRUG_INTERACTION_ID from LEXI_DRUGINT_INTERACTION_GENDRUG where DRUG_ID_1='d00001' and DRUG_ID_2='d00002'"));
+            Assert.Equal("x1", Forms.Value("select DRUG_INTERACTION_ID from LEXI_DRUGINT_INTERACTION_GENDRUG where DRUG_ID_1='d00001' and DRUG_ID_2='d00002'"));
             DataTable status = DB.GetData("select TotalUpdated, LastUpdatedDate, IsUpdating from DrugDBUpdateStatus");
             Assert.Equal(new object[] { 3, DateTime.Today, 0 }, status.Rows.Cast<DataRow>().Single().ItemArray);
         }
@@ -211,8 +206,8 @@ namespace GarvaRen.Tests
 
             Assert.Equal(new object[] { "140.46", "20.00", "30.00" }, DB.GetData("select Drug_AWP from rx_drug order by RecordID").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
             Assert.Equal(new object[] { "100.00", "140.46", "DRUG PRICE UPDATE FROM MEDISPAN" }, DB.GetData("select OldAWP, NewAWP, PriceChangedBy from Rx_DrugPriceChangedHistory").Rows.Cast<DataRow>().Single().ItemArray);
-            Assert.Equal(1, Convert.ToInt32(Value("select count(*) from Medispan_FullPrice where Updated=1")));
-            Assert.Equal(DateTime.Today, ((DateTime)Value("select MedispanUpdateDate from RX_Pharmacy")).Date);
+            Assert.Equal(1, Convert.ToInt32(Forms.Value("select count(*) from Medispan_FullPrice where Updated=1")));
+            Assert.Equal(DateTime.Today, ((DateTime)Forms.Value("select MedispanUpdateDate from RX_Pharmacy")).Date);
             DataRow log = Forms.Central("select ExecutedBy, TotalData, Remark from MedispanPriceUpdate").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "MAIN STREET PHARMACY", 1, "Total 1 Active Items Received In Medispan_FullPrice out of 2" }, log.ItemArray);
         }
@@ -232,7 +227,7 @@ namespace GarvaRen.Tests
                 Forms.Call(form, "SaveMedispanPriceDataToDrugDB", false);
             }
 
-            Assert.Equal("5.25", Value("select Price from pos_oneclickitem"));
+            Assert.Equal("5.25", Forms.Value("select Price from pos_oneclickitem"));
             Assert.Equal("Total 1 Active Items Received In Medispan_IncrementalPrice out of 2", Forms.Central("select Remark from MedispanPriceUpdate").Rows[0][0]);
         }
 
@@ -314,7 +309,7 @@ namespace GarvaRen.Tests
                 }
             }
 
-            Assert.Equal(0, Convert.ToInt32(Value("select count(*) from Rx_SentSMS")));
+            Assert.Equal(0, Convert.ToInt32(Forms.Value("select count(*) from Rx_SentSMS")));
             Assert.False(File.Exists(Forms.RunFile("sms.log")));
         }
     }

@@ -28,6 +28,9 @@ namespace GarvaRen.Tests
             object settings = system.GetValue(null);
             RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
             system.SetValue(null, settings);
+            // The program works in the run folder, as the README's start command runs it.
+            if (Environment.GetEnvironmentVariable("RUN") != null)
+                Directory.SetCurrentDirectory(Environment.GetEnvironmentVariable("RUN"));
         }
 
         /// <summary>The central database of the central-services stand-in.</summary>
@@ -36,6 +39,11 @@ namespace GarvaRen.Tests
         public static DataTable Central(string query)
         {
             return DB.GetData(query, CentralDatabase);
+        }
+
+        public static object Value(string query)
+        {
+            return DB.GetData(query).Rows[0][0];
         }
 
         /// <summary>A file the stand-ins write in the run folder (tests/run sets RUN).</summary>

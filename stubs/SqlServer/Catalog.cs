@@ -99,8 +99,10 @@ namespace SqlServer
             List<object> args = words.Skip(at + 1).Where(w => !w.Is(",")).Select(w => w.Kind == Kind.Var ? parameters[w.Text] : (object)w.Text.Trim('\'').Replace("''", "'")).ToList();
             if (procedure == "rxp_backupdatabase_mannual")
             {
-                // The caller copies <column 0>\<column 1>, so the copy is made under that very name.
-                string file = name + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak";
+                // The caller copies <column 0>\<column 1>, so the copy is made under that very name,
+                // <catalog>.bak, replacing the last one as a backup to the same file WITH INIT does.
+                string file = name + ".bak";
+                File.Delete(Folder + "\\" + file);
                 using (SqliteCommand command = new SqliteCommand("VACUUM INTO @file", connection))
                 {
                     command.Parameters.AddWithValue("@file", Folder + "\\" + file);
