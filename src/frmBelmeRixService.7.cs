@@ -576,6 +576,7 @@ namespace GarvaRen
                 p.StandardInput.WriteLine("put " + folderPath + "\\" + FileName);
                 p.StandardInput.Close();
                 string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
                 string outputerr = p.ExitCode.ToString().Trim();
                 if (outputerr == "0" || outputerr == "1")
                 {
