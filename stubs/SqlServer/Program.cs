@@ -61,7 +61,7 @@ namespace SqlServer
     /// <summary>One client connection: TDS packets in, token streams out.</summary>
     public class Session
     {
-        const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TransactionManager = 0x0E;
+        const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06;
         const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
@@ -89,7 +89,6 @@ namespace SqlServer
                     else if (type == SqlBatch) Batch(message);
                     else if (type == Rpc) RemoteCall(message);
                     else if (type == Attention) Send(Done(0xFD, DoneAttention, 0));
-                    else if (type == TransactionManager) Transaction(message);
                 }
             }
             catch (IOException) { }
@@ -197,28 +196,6 @@ namespace SqlServer
             ack.Bytes(new byte[] { 11, 0, 0x0C, 0x38 });
             w.Byte(0xAD); w.UShort(ack.Length); w.Bytes(ack.ToArray());
             w.Bytes(EnvChange(4, packetSize.ToString(), packetSize.ToString()));
-            w.Bytes(Done(0xFD, 0, 0));
-            Send(w.ToArray());
-        }
-
-        /// <summary>Transaction requests (SqlClient sends them where an ambient transaction is
-        /// enlisted) are acknowledged with the descriptor SqlClient expects; statements still commit
-        /// as they run, as the program uses no transactions of its own.</summary>
-        void Transaction(byte[] message)
-        {
-            int request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
-            TokenWriter w = new TokenWriter();
-            byte[] descriptor = BitConverter.GetBytes(1L);
-            if (request == 5 || request == 7 || request == 8)
-            {
-                TokenWriter change = new TokenWriter();
-                change.Byte((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
-                change.Byte((byte)(request == 5 ? 8 : 0));
-                if (request == 5) change.Bytes(descriptor);
-                change.Byte((byte)(request == 5 ? 0 : 8));
-                if (request != 5) change.Bytes(descriptor);
-                w.Byte(0xE3); w.UShort(change.Length); w.Bytes(change.ToArray());
-            }
             w.Bytes(Done(0xFD, 0, 0));
             Send(w.ToArray());
         }
