@@ -187,7 +187,7 @@ namespace GarvaRen
                         BackupFileName = DS.Rows[0][1].ToString();
                         if (File.Exists(DataSourcePath + "\\" + BackupFileName))
                         {
-                            File.Copy(DataSourcePath + "\\" + BackupFileName, DataBaseBackupPath + "\\" + BackupFileName);
+                            File.Copy(DataSourcePath + "\\" + BackupFileName, DataBaseBackupPath + "\\" + BackupFileName, true);
                         }
                     }
                     #region delete 20 days old backups

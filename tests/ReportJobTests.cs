@@ -172,15 +172,21 @@ namespace GarvaRen.Tests
         }
 
         [Fact]
-        public void TheCloudBackupIsAZippedCopyOfTheDatabaseInTheBucket()
+        public void TheCloudBackupOfTheNextDayIsANewCopyOfTheDatabaseInTheBucket()
         {
             string folder = Forms.RunFile("backup");
             string bucket = Forms.RunFile(Path.Combine("S3", "BelmeRix_Pharmacies_DB_Backup", "PHARMACY-BACKUPS"));
             using (frmBelmeRixService form = Forms.Start())
             {
-                DB.GetData("delete from Rx_DailyActivityLog; update rx_cloudbackupsetting set AmazonBackupDate=null");
-                File.Delete(folder + "\\Pharmacy.bak");
+                DB.GetData("delete from Rx_DailyActivityLog; delete from rx_drug; update rx_cloudbackupsetting set AmazonBackupDate=null");
                 if (Directory.Exists(bucket)) Directory.Delete(bucket, true);
+                // The first day's copy is made from this database, not left from an earlier run.
+                File.Delete(folder + "\\Pharmacy.bak");
+                Forms.Call(form, "AutoBackupToCloud");
+
+                // The next day: a new row, and the same backup file name as the day before.
+                DB.GetData("delete from Rx_DailyActivityLog; update rx_cloudbackupsetting set AmazonBackupDate=dateadd(day, -1, getdate())");
+                DB.GetData("insert into rx_drug (NDC_ProductID, Drug_Name) values ('11111-2222-33', 'ADDED THE NEXT DAY')");
                 // More than 20 backups: those older than 20 days go.
                 Directory.CreateDirectory(folder);
                 foreach (string old in Directory.GetFiles(folder)) File.Delete(old);
@@ -195,8 +201,13 @@ namespace GarvaRen.Tests
             }
 
             using (ZipArchive zip = ZipFile.OpenRead(Directory.GetFiles(bucket).Single()))
-            using (StreamReader copy = new StreamReader(zip.Entries.Single().Open()))
-                Assert.StartsWith("SQLite format 3", copy.ReadLine());
+            using (MemoryStream copy = new MemoryStream())
+            {
+                zip.Entries.Single().Open().CopyTo(copy);
+                string text = Encoding.ASCII.GetString(copy.ToArray());
+                Assert.StartsWith("SQLite format 3", text);
+                Assert.Contains("ADDED THE NEXT DAY", text);
+            }
             Assert.Equal(new[] { "old0.bak" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
             Assert.Equal(DateTime.Today, ((DateTime)Forms.Value("select AmazonBackupDate from rx_cloudbackupsetting")).Date);
             Assert.Equal(new object[] { "Local DB Backup Taken Successfully.", "AWS Cloud Backup File : Pharmacy.bak uploaded to Bucket : PHARMACY-BACKUPS successfully." },
