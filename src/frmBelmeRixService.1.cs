@@ -193,7 +193,7 @@ namespace GarvaRen
 
         /// <summary>
         /// Stores an eMAR system's HL7 message in Rx_EmarReceivedMsg and builds its acknowledgement
-        /// (MSH, then MSA|AA|control id of MSH-10), framed as SaveVividMessage frames Vivid's.
+        /// (MSH, then MSA|AA|control id of MSH-10), framed by a start block, then FS, then CR.
         /// </summary>
         private void SaveMessage(string msg, ref string outmsg)
         {
