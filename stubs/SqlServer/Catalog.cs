@@ -296,7 +296,7 @@ namespace SqlServer
             }
         }
 
-        /// <summary>convert(varchar, x, style): styles 101 (mm/dd/yyyy), 103, 112 (yyyymmdd) and 120 on
+        /// <summary>convert(varchar, x, style): styles 101 (mm/dd/yyyy) and 112 (yyyymmdd) on
         /// dates; other values are returned as they are.</summary>
         [SqliteFunction(Name = "tds_format", Arguments = 2, FuncType = FunctionType.Scalar)]
         public class FormatFunction : SqliteFunction
@@ -310,9 +310,7 @@ namespace SqlServer
                 switch (Convert.ToInt32(args[1]))
                 {
                     case 101: return date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
-                    case 103: return date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
                     case 112: return date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-                    case 120: return date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     default: return text;
                 }
             }
@@ -348,12 +346,6 @@ namespace SqlServer
         public class MonthFunction : SqliteFunction
         {
             public override object Invoke(object[] args) { DateTime? date = DateArgument(args[0]); return date.HasValue ? (object)(long)date.Value.Month : null; }
-        }
-
-        [SqliteFunction(Name = "year", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public class YearFunction : SqliteFunction
-        {
-            public override object Invoke(object[] args) { DateTime? date = DateArgument(args[0]); return date.HasValue ? (object)(long)date.Value.Year : null; }
         }
 
         /// <summary>dbo.FormatNDC: an 11-digit NDC as 5-4-2; anything else as it is.</summary>

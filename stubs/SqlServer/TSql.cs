@@ -268,7 +268,6 @@ namespace SqlServer
                     case "isnull": sql.Append("ifnull(" + Range(open + 1, close) + ")"); return true;
                     case "getdate": sql.Append(Now); return true;
                     case "scope_identity": sql.Append("last_insert_rowid()"); return true;
-                    case "len": sql.Append("length(" + Range(open + 1, close) + ")"); return true;
                     case "dateadd":
                         sql.Append("tds_dateadd('" + Words(args[0])[0].Text.ToLowerInvariant() + "'," + Expression(args[1]) + "," + Expression(args[2]) + ")");
                         return true;
