@@ -21,7 +21,7 @@ create table RX_Miscellaneous (IsTestingEnv int null, DatabaseUpdateEmail varcha
     AutoMedispanPriceUpdate int null, PdmpUploadAutoService int null, EmailFrom varchar(200) null,
     CCTo varchar(200) null, SMTPServer varchar(100) null, SMTPPort varchar(10) null, EmailPassword varchar(200) null,
     Apply_Verification_Queue int null, EmarTypePT varchar(1) null, IVRAutoRestartTime varchar(10) null,
-    IVRActive bit null, IVRIPAddress varchar(50) null, IVRPortAddress int null, IVRReplyOnIPAddress varchar(50) null);
+    IVRActive bit null, IVRIPAddress varchar(50) null, IVRPortAddress varchar(10) null, IVRReplyOnIPAddress varchar(50) null);
 
 create table DrugDBUpdateStatus (id int identity(1,1) primary key, TotalUpdated int null,
     LastUpdatedDate datetime null, IsUpdating int null, CreatedDT datetime null);

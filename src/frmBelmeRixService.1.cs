@@ -1,11 +1,15 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using GarvaRen.Class;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using GarvaRen.ServiceReference1;
 using IVR;
 
@@ -173,8 +177,7 @@ namespace GarvaRen
             {
                 NetworkStream nwStreamElderMark = ((TcpClient)ElderMarkClientSocket).GetStream();
                 byte[] bytesToRead = new byte[10025];
-                int bytesRead = nwStreamElderMark.Read(bytesToRead, 0, bytesToRead.Length);
-                string chk = Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
+                string chk = ReadMessage((TcpClient)ElderMarkClientSocket, bytesToRead, bytesToRead.Length, IsWholeHL7);
 
                 if (chk != "" && chk.Contains("MSA|AA|") == false)
                 {
@@ -188,6 +191,67 @@ namespace GarvaRen
             catch (Exception ex)
             {
                 Errorlog.WriteError("ElderMarkService", "getMessage", ex.Message, ex);
+            }
+            finally
+            {
+                ((TcpClient)ElderMarkClientSocket).Close();
+            }
+        }
+
+        /// <summary>
+        /// Reads one message from a listener's client, count bytes at a time into buffer: a message
+        /// may come in several pieces. It ends when isWhole says the message is whole, when the
+        /// sender closes, or when a second passes with nothing more.
+        /// </summary>
+        private static string ReadMessage(TcpClient client, byte[] buffer, int count, Func<string, bool> isWhole)
+        {
+            NetworkStream stream = client.GetStream();
+            StringBuilder message = new StringBuilder();
+            // Poll is asked in short turns, as it may come back early with nothing to read.
+            Stopwatch quiet = Stopwatch.StartNew();
+            while (message.Length == 0 || quiet.ElapsedMilliseconds < 1000)
+            {
+                if (!client.Client.Poll(100000, SelectMode.SelectRead)) continue;
+                int read = stream.Read(buffer, 0, count);
+                if (read <= 0) break;
+                message.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                if (isWhole(message.ToString())) break;
+                quiet.Restart();
+            }
+            return message.ToString();
+        }
+
+        /// <summary>An HL7 message is whole at the end block (FS) of its frame.</summary>
+        private static bool IsWholeHL7(string message)
+        {
+            return message.IndexOf((char)28) >= 0;
+        }
+
+        /// <summary>A robot's XML message is whole once it parses.</summary>
+        private static bool IsWholeXml(string message)
+        {
+            try
+            {
+                new XmlDocument().LoadXml(message);
+                return true;
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>A phone system's JSON message is whole once it parses.</summary>
+        private static bool IsWholeJson(string message)
+        {
+            try
+            {
+                JToken.Parse(message);
+                return true;
+            }
+            catch (JsonException)
+            {
+                return false;
             }
         }
 

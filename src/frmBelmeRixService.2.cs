@@ -34,7 +34,7 @@ namespace GarvaRen
             try
             {
                 DataTable dtLocalLastModified = DB.GetData("select max(update_date) as 'LastModified' from " + tableName);
-                query = query+" where convert(datetime,convert(varchar(20),Update_date,101)) > convert(datetime,convert(varchar(20),convert(datetime,'" + dtLocalLastModified.Rows[0]["LastModified"].ToString().Trim() + "'),101))";
+                query = query+" where Update_date > convert(datetime,'" + dtLocalLastModified.Rows[0]["LastModified"].ToString().Trim() + "')";
                 if (HLSServiceRef == null) HLSServiceRef = new HLSWebRef.HLSWebService();
                 DataTable dtchanged = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword(query), HLSWebServiceUsername, HLSWebServicePassword);
                 DataTable dtLocalData;
@@ -42,6 +42,7 @@ namespace GarvaRen
                 String InsertQuery1 = "";
                 String InsertQuery2 = "";
                 String where = "";
+                HashSet<String> replacedClasses = new HashSet<String>();
                 
                 if (dtchanged == null) return;
                 foreach (DataRow dr in dtchanged.Rows)
@@ -57,7 +58,8 @@ namespace GarvaRen
                             break;
                         case "LEXI_ALLERGY_CLASS_MAP":
                             where = " where ALLERGY_CLASS_ID =" + SqlLiteral(dr["ALLERGY_CLASS_ID"].ToString());
-                            DB.GetData("delete from "+tableName+ where);
+                            // A class's map rows are replaced as a whole: its old rows go once, then each changed row is inserted.
+                            if (replacedClasses.Add(dr["ALLERGY_CLASS_ID"].ToString())) DB.GetData("delete from "+tableName+ where);
                             break;
                         case "LEXI_ALLERGY_CLASS_GENDRUG":
                             where = " where ALLERGY_CLASS_ID =" + SqlLiteral(dr["ALLERGY_CLASS_ID"].ToString()) + " and DRUG_ID = " + SqlLiteral(dr["DRUG_ID"].ToString().Trim());
@@ -85,7 +87,7 @@ namespace GarvaRen
                             break;
                     }
                     dtLocalData = DB.GetData("select * from " + tableName + where);
-                    if (dtLocalData.Rows.Count > 0)
+                    if (dtLocalData.Rows.Count > 0 && tableName.ToUpper() != "LEXI_ALLERGY_CLASS_MAP")
                     {
                         UpdateQuery = "";
                         foreach (DataColumn dc in dtchanged.Columns)
@@ -438,7 +440,7 @@ namespace GarvaRen
                                 {
                                     if (dr["AWP"].ToString().Replace("'", "").Trim() != "" && dr["AWP"].ToString().Replace("'", "").Trim() != "0" && dr["AWP"].ToString().Replace("'", "").Trim() != "0.00")
                                     {
-                                        DB.GetData("update rx_drug set AWPUpdatedDate='" + dr["Date"].ToString().Replace("'", "").Trim() + "', Fed_Mec_Price = '" + dr["AWP"].ToString().Replace("'", "").Trim() + "', Direct_Price = '" + dr["AWP"].ToString().Replace("'", "").Trim() + "', Drug_AWP='" + dr["AWP"].ToString().Replace("'", "").Trim() + "', UPC='" + dr["UPC"].ToString().Replace("'", "").Trim() + "' where replace(NDC_ProductID,'-','') ='" + dr["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                        DB.GetData("update rx_drug set AWPUpdatedDate='" + dr["Date"].ToString().Replace("'", "").Trim() + "', Fed_Mec_Price = '" + dr["AWP"].ToString().Replace("'", "").Trim() + "', Direct_Price = '" + dr["AWP"].ToString().Replace("'", "").Trim() + "', Drug_AWP='" + dr["AWP"].ToString().Replace("'", "").Trim() + "', UPC='" + dr["UPC"].ToString().Replace("'", "").Trim() + "' where replace(NDC_ProductID,'-','') ='" + dr["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
                                     }
                                 }
                             }

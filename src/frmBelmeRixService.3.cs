@@ -33,7 +33,7 @@ namespace GarvaRen
 
                 System.Data.DataTable DataSet = new DataTable();
 
-                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','')");
+                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
 
                 foreach (DataRow DataRow in DataSet.Rows)
                 {
@@ -417,7 +417,7 @@ namespace GarvaRen
 
                                     DB.GetData("update rx_drug set AWPUpdatedDate=getdate(), " +
                                                         "Fed_Mec_Price = '" + AWP + "', Direct_Price = '" + AWP + "', Drug_AWP='" + AWP + "' " +
-                                                        "where (replace(UPC,'-','')= '" + NDC + "' or replace(NDC_ProductID,'-','')='" + NDC + "')");
+                                                        "where (replace(UPC,'-','')= '" + NDC + "' or replace(NDC_ProductID,'-','')='" + NDC + "') and isnull(UpdateAWPOnline,'0') = 1");
 
                                     DB.GetData("insert into ODB_PriceUpdate(NDC,AWP,CreatedDate,CreatedBy) values('" + NDC + "','" + AWP + "',getdate(),'ODB Price Update Service')");
 
@@ -447,7 +447,7 @@ namespace GarvaRen
 
                 System.Data.DataTable DataSet = new DataTable();
 
-                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','')");
+                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
 
                 foreach (DataRow DataRow in DataSet.Rows)
                 {

@@ -51,8 +51,7 @@ namespace GarvaRen
                         if (drDD["NDC"].ToString().Trim() != "")
                         {
                             // TOP 1 only tests whether a drug exists. The update below changes
-                            // every drug whose dash-stripped NDC matches, and only drugs with
-                            // UpdateAWPOnline = 1 qualify.
+                            // every drug whose dash-stripped NDC matches and has UpdateAWPOnline = 1.
                             DataTable dtDrug = DB.GetData("select top 1 * from Rx_Drug where replace(NDC_ProductID,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
                             if (dtDrug.Rows.Count > 0)
                             {
@@ -61,7 +60,7 @@ namespace GarvaRen
                                 DrugAWPPriceHistory(drDD["NDC"].ToString().Replace("-", "").Trim(), drDD["AWP_A"].ToString().Replace("'", "").Trim(), "Drug Price Update From Medispan".ToUpper());
 
                                 DB.GetData("update rx_drug set AWPUpdatedDate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "'," + "Fed_Mec_Price = '" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "'," +
-                                          "Direct_Price = '" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',Drug_AWP='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "' where replace(NDC_ProductID,'-','') ='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                          "Direct_Price = '" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',Drug_AWP='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "' where replace(NDC_ProductID,'-','') ='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
 
                                 // The feed row is marked Updated only when a drug or item matched.
                                 // Unmatched rows stay pending.
@@ -77,9 +76,9 @@ namespace GarvaRen
                                 // also overwrites the other code columns with the feed NDC as
                                 // formatted by FormatNDC, so an item can end up with its codes
                                 // aligned to the feed.
-                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "', Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "', NDC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(UPC,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
-                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "',Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',UPC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(NDC,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
-                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "',Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',UPC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "',NDC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(BarCode,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "', Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "', NDC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(UPC,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
+                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "',Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',UPC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(NDC,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
+                                DB.GetData("update pos_oneclickitem set AWPpriceupdatedate='" + drDD["Date"].ToString().Replace("'", "").Trim() + "',Price='" + drDD["AWP_A"].ToString().Replace("'", "").Trim() + "',UPC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "',NDC='" + drDD["NDC"].ToString().Replace("'", "").Trim() + "' where replace(BarCode,'-','')='" + drDD["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' and isnull(UpdateAWPOnline,'0') = 1");
 
                                 DB.GetData("update " + MedispanTableName + " set Updated=1 where recordid=" + drDD["RecordID"].ToString().Replace("'", "").Trim() + "");
                             }
@@ -103,7 +102,8 @@ namespace GarvaRen
         }
 
         /// <summary>
-        /// Writes one history row per Rx_Drug row whose dash-stripped NDC matches. The old price
+        /// Writes one history row per Rx_Drug row whose dash-stripped NDC matches and that takes
+        /// online prices (UpdateAWPOnline = 1), as the price update changes only those. The old price
         /// and date come from the drug row, and the new price is the AWP argument stamped with the
         /// current time. A blank NDC writes nothing.
         /// </summary>
@@ -112,7 +112,7 @@ namespace GarvaRen
             try
             {
                 if (NDC.Trim() == "") return;
-                DataTable dtDrug = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','')");
+                DataTable dtDrug = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
                 foreach (DataRow drHist in dtDrug.Rows)
                 {
                     // If an insert fails, it is ignored so the remaining drugs still get history

@@ -183,7 +183,7 @@ namespace GarvaRen
                     catch { }
 
                     // If the folder could not be created, the report is written to the root of C:
-                    // instead.
+                    // instead, and the archive and clean-up below leave the root's files alone.
                     if (!Directory.Exists(FileName)) FileName = "C:\\";
 
                     try
@@ -199,7 +199,7 @@ namespace GarvaRen
                     // every file still in the working folder is copied in with overwrite. The
                     // result is that the archive always holds the last report sent, never older
                     // ones.
-                    if (Directory.Exists(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP"))
+                    if (FileName != "C:\\" && Directory.Exists(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP"))
                     {
                         System.IO.DirectoryInfo barSaveTxt = new DirectoryInfo(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP");
                         foreach (System.IO.FileInfo file in barSaveTxt.GetFiles())
@@ -225,6 +225,7 @@ namespace GarvaRen
                     // because the delete errors are ignored.
                     DirectoryInfo fileinfo = new DirectoryInfo(FileName);
 
+                    if (FileName != "C:\\")
                     foreach (System.IO.FileInfo file in fileinfo.GetFiles())
                     {
                         try
@@ -411,7 +412,7 @@ namespace GarvaRen
                 // overwritten without a prompt.
                 p.StandardInput.WriteLine("option batch on");
                 p.StandardInput.WriteLine("option confirm off");
-                p.StandardInput.WriteLine("open " + "sftp://" + Convert.ToString(dtFTP.Rows[0]["FTPUserName"]).Trim() + ":" + Convert.ToString(dtFTP.Rows[0]["FTPPassword"]).Trim() + "@"
+                p.StandardInput.WriteLine("open " + "sftp://" + Uri.EscapeDataString(Convert.ToString(dtFTP.Rows[0]["FTPUserName"]).Trim()) + ":" + Uri.EscapeDataString(Convert.ToString(dtFTP.Rows[0]["FTPPassword"]).Trim()) + "@"
                                           + Convert.ToString(dtFTP.Rows[0]["PMPFTPURL"]).Trim() + ":" + port);
                 p.StandardInput.WriteLine("cd " + Convert.ToString(dtFTP.Rows[0]["PDMPUploadDir"]).Trim());
                 p.StandardInput.WriteLine("put " + FileName.Trim());
@@ -458,8 +459,9 @@ namespace GarvaRen
 
 
         /// <summary>
-        /// Uploads the report with FtpWebRequest to PMPFTPURL + "//" + FileName. Success is decided
-        /// from the status text, not from the absence of an exception.
+        /// Uploads the report with FtpWebRequest to PMPFTPURL, on port PMPFTPPort when it is set, in
+        /// the folder PDMPUploadDir. Success is decided from the status text, not from the absence
+        /// of an exception.
         /// </summary>
         public bool Upload_FTP_PdmpReport(string FullFileName, string FileName, DataTable dtFTP)
         {
@@ -473,7 +475,10 @@ namespace GarvaRen
                 FtpWebRequest reqFTP;
 
 
-                reqFTP = (FtpWebRequest)WebRequest.Create(ftpURL + "//" + FileName);
+                UriBuilder ftpAddress = new UriBuilder(ftpURL);
+                if (dtFTP.Rows[0]["PMPFTPPort"].ToString().Trim() != "") ftpAddress.Port = Convert.ToInt32(dtFTP.Rows[0]["PMPFTPPort"].ToString().Trim());
+                ftpAddress.Path = dtFTP.Rows[0]["PDMPUploadDir"].ToString().Trim() + "/" + FileName;
+                reqFTP = (FtpWebRequest)WebRequest.Create(ftpAddress.Uri);
 
                 reqFTP.Method = WebRequestMethods.Ftp.UploadFile;
                 reqFTP.Credentials = new NetworkCredential(ftpUsername, ftpPassword);

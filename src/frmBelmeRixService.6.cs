@@ -284,7 +284,7 @@ namespace GarvaRen
                     ExternalID = "";
 
 
-                postData = "{  \"FirstName\": \"" + FirstName.Trim() + "\",  \"LastName\": \"" + LastName.Trim() + "\",  \"MobilePhone\": \"" + PhoneNumber.Replace("-", "").Trim() + "\",  \"MessageText\": \"" + TextMessage.Trim() + "\", \"ExternalID\": \"" + ExternalID + "\", \"APIKey\": \"" + APIKey.Trim() + "\",  \"Username\": \"" + UserName.Trim() + "\"}";
+                postData = JsonConvert.SerializeObject(new { FirstName = FirstName.Trim(), LastName = LastName.Trim(), MobilePhone = PhoneNumber.Replace("-", "").Trim(), MessageText = TextMessage.Trim(), ExternalID = ExternalID, APIKey = APIKey.Trim(), Username = UserName.Trim() });
 
                 string Can_ServiceProvider_Return = "";
 
@@ -423,8 +423,7 @@ namespace GarvaRen
                     byte[] RecBuffer = new byte[10025];
                     BuffSize = ((System.Net.Sockets.TcpClient)AutomationClientSocket).ReceiveBufferSize;
                     if (BuffSize <= 0 || BuffSize > RecBuffer.Length) BuffSize = RecBuffer.Length;
-                    Networkstream.Read(RecBuffer, 0, BuffSize);
-                    string RecData = System.Text.Encoding.ASCII.GetString(RecBuffer);
+                    string RecData = ReadMessage((System.Net.Sockets.TcpClient)AutomationClientSocket, RecBuffer, BuffSize, IsWholeXml);
                     RecMessage = RecData;
                     if (RecMessage == null) { RecMessage = ""; }
                     if (RecMessage.Replace("\0", "") != "")
@@ -443,6 +442,10 @@ namespace GarvaRen
                 {
                     if (Networkstream != null) Networkstream.Flush();
                     Errorlog.WriteError("AutomationService", "gettAutomationMessage", ex.Message, ex);
+                }
+                finally
+                {
+                    ((System.Net.Sockets.TcpClient)AutomationClientSocket).Close();
                 }
             }
 
@@ -651,8 +654,7 @@ namespace GarvaRen
                     int BuffSize = 0;
                     BuffSize = ((System.Net.Sockets.TcpClient)NexiptelClientSocket).ReceiveBufferSize;
                     byte[] RecBuffer = new byte[((System.Net.Sockets.TcpClient)NexiptelClientSocket).ReceiveBufferSize];
-                    Networkstream.Read(RecBuffer, 0, BuffSize);
-                    string RecData = System.Text.Encoding.ASCII.GetString(RecBuffer);
+                    string RecData = ReadMessage((System.Net.Sockets.TcpClient)NexiptelClientSocket, RecBuffer, BuffSize, IsWholeJson);
                     RecMessage = RecData;
                     if (RecMessage == null) { RecMessage = ""; }
                     if (RecMessage.Replace("\0", "") != "")
@@ -670,6 +672,10 @@ namespace GarvaRen
                 {
                     if (Networkstream != null) Networkstream.Flush();
                     Errorlog.WriteError("NexiptelService", "gettNexiptelMessage", ex.Message, ex);
+                }
+                finally
+                {
+                    ((System.Net.Sockets.TcpClient)NexiptelClientSocket).Close();
                 }
             }
 

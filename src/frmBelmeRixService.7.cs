@@ -572,7 +572,7 @@ namespace GarvaRen
                 p.Start();
                 p.StandardInput.WriteLine("option batch on");
                 p.StandardInput.WriteLine("option confirm off");
-                p.StandardInput.WriteLine("open sftp://" + dt.Rows[0]["SFTPLogin"].ToString().Trim() + ":" + dt.Rows[0]["SFTPPassword"].ToString().Trim() + "@" + dt.Rows[0]["SFTPUrl"].ToString().Trim() + ":22");
+                p.StandardInput.WriteLine("open sftp://" + Uri.EscapeDataString(dt.Rows[0]["SFTPLogin"].ToString().Trim()) + ":" + Uri.EscapeDataString(dt.Rows[0]["SFTPPassword"].ToString().Trim()) + "@" + dt.Rows[0]["SFTPUrl"].ToString().Trim() + ":22");
                 p.StandardInput.WriteLine("put " + folderPath + "\\" + FileName);
                 p.StandardInput.Close();
                 string output = p.StandardOutput.ReadToEnd();

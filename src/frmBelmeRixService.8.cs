@@ -92,8 +92,7 @@ namespace GarvaRen
                         int VividbufferSize = 0;
                         byte[] buffer = new byte[9999999];
                         VividbufferSize = ((TcpClient)VividClientSocket).ReceiveBufferSize;
-                        VividNetworkStream.Read(buffer, 0, VividbufferSize);
-                        clientData = System.Text.Encoding.ASCII.GetString(buffer);
+                        clientData = ReadMessage((TcpClient)VividClientSocket, buffer, VividbufferSize, IsWholeHL7);
                         data = clientData ?? "";
                         if (data.Replace("\0", "") != "")
                         {
@@ -112,6 +111,10 @@ namespace GarvaRen
                     {
                         VividNetworkStream.Flush();
                         Class.Errorlog.WriteError("VividService", "gettVividMessage", ex.Message + "\r\n " + clientData, ex);
+                    }
+                    finally
+                    {
+                        ((TcpClient)VividClientSocket).Close();
                     }
                 }
             }
@@ -135,6 +138,7 @@ namespace GarvaRen
                 string PatientLastName = "";
                 string imagefilename = "";
                 string Version = "";
+                string AckCode = "AA";
 
                 try
                 {
@@ -194,6 +198,7 @@ namespace GarvaRen
                                             {
                                                 MemoryStream ImageMS = new MemoryStream(ImageBytes, 0, ImageBytes.Length);
                                                 ImageMS.Write(ImageBytes, 0, ImageBytes.Length);
+                                                ImageMS.Position = 0;
                                                 Image ScanImgg = Image.FromStream(ImageMS);
                                                 ScanImgg.RotateFlip(RotateFlipType.Rotate90FlipNone);
                                                 ScanImgg.Save(dir + "\\" + imagefilename, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -226,14 +231,17 @@ namespace GarvaRen
                         }
                     }
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    AckCode = "AE";
+                    Class.Errorlog.WriteError("VividService", "SaveVividMessage", ex.Message + "\r\n\r\n" + msg, ex);
+                }
 
                 string ackHeader = "MSH|^~\\&|BelmeRix||VIVID||"
                     + GlobalData.GlobalVariables.CurrentDate.ToString("yyyyMMddHHmmss")
                     + "||RDE^O01|" + ClsGeneral.GenerateUniqueIntegerID().ToString()
                     + "|P|2.3.1|||||USA|ASCII|en^English|";
-                ackmessage = "MSA|AA|" + GlobalData.GlobalVariables.CurrentDate.ToString("yyyyMMddHHmmss") + "||";
+                ackmessage = "MSA|" + AckCode + "|" + GlobalData.GlobalVariables.CurrentDate.ToString("yyyyMMddHHmmss") + "||";
                 ackmessage = (char)MLLP_START_CHARACTER + ackHeader + (char)MLLP_LAST_END_CHARACTER + ackmessage + (char)MLLP_LAST_END_CHARACTER + (char)28;
 
                 string logStr3 = "insert into Rx_VividReceivedMsg(VividImageFileName,NDC,Patient,RxNo,RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + imagefilename + "','" + NDC + "','" + Drugname + "','" + PatientLastName + "','" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + Action.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";
@@ -409,8 +417,7 @@ namespace GarvaRen
                     byte[] buffer = new byte[10025];
                     ScriptProbufferSize = ((TcpClient)ScriptProClientSocket).ReceiveBufferSize;
                     if (ScriptProbufferSize <= 0 || ScriptProbufferSize > buffer.Length) ScriptProbufferSize = buffer.Length;
-                    ScriptProNetworkStream.Read(buffer, 0, ScriptProbufferSize);
-                    string clientData = System.Text.Encoding.ASCII.GetString(buffer);
+                    string clientData = ReadMessage((TcpClient)ScriptProClientSocket, buffer, ScriptProbufferSize, IsWholeXml);
                     data = clientData ?? "";
                     if (data.Replace("\0", "") != "")
                     {
@@ -427,6 +434,10 @@ namespace GarvaRen
                 {
                     ScriptProNetworkStream.Flush();
                     Class.Errorlog.WriteError("ScriptProService", "gettScriptProMessage", ex.Message, ex);
+                }
+                finally
+                {
+                    ((TcpClient)ScriptProClientSocket).Close();
                 }
             }
         }
@@ -479,7 +490,7 @@ namespace GarvaRen
                 }
 
 
-                ackmessage = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><XML xmlns:xsi=http://www.w3.org/2001/XML Schema instance><Message_Header><Message_ID>"
+                ackmessage = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><XML xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Message_Header><Message_ID>"
                     + MsgType
                     + "</Message_ID><Message_Type>ACK</Message_Type></Message_Header><Ack_For_Message_ID /><Status>Accept</Status></XML>";
                 string logStr3 = "insert into Rx_ScriptProReceivedMsg(RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + RequestType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";

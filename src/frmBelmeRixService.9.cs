@@ -229,14 +229,14 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                 Errorlog.WriteError("BelmeRixWCFService", "OnLoad", Exp.Message, Exp);
             }
 
-            // Missing IVR values become '' or '0' in SQL. A non-numeric port still throws here,
-            // which ends OnLoad before the service connection is attempted.
+            // Missing IVR values become '' or '0' in SQL. A non-numeric port leaves the port 0, so the
+            // IVR listener doesn't start, and OnLoad goes on to the service connection.
             DataTable IVRset = DB.GetData("select isnull(IVRAutoRestartTime,'') IVRAutoRestartTime, isnull(IVRActive,'') IVRActive,isnull(IVRIPAddress,'') IVRIPAddress,isnull(IVRPortAddress,'0') IVRPortAddress,isnull(IVRReplyOnIPAddress,'0') IVRReplyOnIPAddress   from RX_Miscellaneous");
             if (IVRset.Rows.Count > 0)
             {
                 IsIVRActive = IVRset.Rows[0]["IVRActive"].ToString().ToLower() == "true" ? true : false;
                 IVRIPAddress = IVRset.Rows[0]["IVRIPAddress"].ToString();
-                IVRPortAddress = Convert.ToInt32(IVRset.Rows[0]["IVRPortAddress"].ToString());
+                int.TryParse(IVRset.Rows[0]["IVRPortAddress"].ToString(), out IVRPortAddress);
                 // An empty restart time defaults to "1".
                 IVRAutoStartTime = IVRset.Rows[0]["IVRAutoRestartTime"].ToString() == "" ? "1" : IVRset.Rows[0]["IVRAutoRestartTime"].ToString();
             }
@@ -450,7 +450,7 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                     localClient.NcpdpID = NCpDP;
                     localClient.PharmacyName = StoreName;
                     localClient.GroupName = GroupName;
-                    localClient.SecurityCode = ClsGeneral.EncodePassword("wcfserviceofhls");
+                    localClient.SecurityCode = ClsGeneral.EncodePassword(ClsConfig.ConfigList["WCFSECURITYCODE"]);
                     // The machine ID is computed once and cached in ComputerName.
                     if (ComputerName == "")
                         GetID();

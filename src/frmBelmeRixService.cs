@@ -41,11 +41,10 @@ namespace GarvaRen
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(YardiClientSocket)).ReceiveBufferSize;
                     if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
-                    nwStreamYardi.Read(bytesToRead, 0, bytesRead);
-                    string Recv = Encoding.ASCII.GetString(bytesToRead);
+                    string Recv = ReadMessage((TcpClient)(YardiClientSocket), bytesToRead, bytesRead, IsWholeHL7);
                     chk = Recv ?? "";
 
-                    label7.Text = "Yardi : " + chk;
+                    BeginInvoke((MethodInvoker)delegate { label7.Text = "Yardi : " + chk; });
 
                     if (chk.Replace("\0", "") != "")
                     {
@@ -68,6 +67,10 @@ namespace GarvaRen
                     nwStreamYardi.Flush();
                     Errorlog.WriteError("YardiService", "getYardiMessage", ex.Message, ex);
                 }
+                finally
+                {
+                    ((TcpClient)(YardiClientSocket)).Close();
+                }
             }
         }
 
@@ -85,11 +88,10 @@ namespace GarvaRen
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(QulickMarClientSocket)).ReceiveBufferSize;
                     if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
-                    nwStreamQuickmar.Read(bytesToRead, 0, bytesRead);
-                    string Recv = Encoding.ASCII.GetString(bytesToRead);
+                    string Recv = ReadMessage((TcpClient)(QulickMarClientSocket), bytesToRead, bytesRead, IsWholeHL7);
                     chk = Recv ?? "";
 
-                    label3.Text = "QuickMar : " + chk;
+                    BeginInvoke((MethodInvoker)delegate { label3.Text = "QuickMar : " + chk; });
 
                     if (chk.Replace("\0", "") != "")
                     {
@@ -111,6 +113,10 @@ namespace GarvaRen
                 {
                     nwStreamQuickmar.Flush();
                     Errorlog.WriteError("YardiService", "getYardiMessage", ex.Message, ex);
+                }
+                finally
+                {
+                    ((TcpClient)(QulickMarClientSocket)).Close();
                 }
             }
         }
@@ -205,7 +211,7 @@ namespace GarvaRen
                 tcpServ.Start();
 
                 YardiStatus = "Listening at " + YardiRecvIP + ":" + YardiPortNo;
-                label7.Text = "Yardi : " + YardiStatus;
+                BeginInvoke((MethodInvoker)delegate { label7.Text = "Yardi : " + YardiStatus; });
 
                 while (true)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -64,6 +65,25 @@ namespace GarvaRen.Tests
                 Assert.Equal("Smart Connect (BelmeRix) - Opened", TrayText(form));
                 Assert.False(Enabled(form, "btnConnect"));
             }
+        }
+
+        [Fact]
+        public void TheClientSignsInWithTheSecurityCodeOfTheSettings()
+        {
+            using (frmBelmeRixService form = new frmBelmeRixService())
+            {
+                ClsConfig.ConfigList["WCFSECURITYCODE"] = "not the code";
+                try
+                {
+                    Forms.Call(form, "MyConnect", "4512345", "Main Street", "Central Group");
+                }
+                finally
+                {
+                    ClsConfig.ConfigList["WCFSECURITYCODE"] = ConfigurationManager.AppSettings["WCFSecurityCode"];
+                }
+            }
+
+            Assert.EndsWith(" refused", File.ReadAllLines(Forms.RunFile("Central.log")).Last(l => l.Contains(" Connect ")));
         }
 
         [Fact]
@@ -158,9 +178,9 @@ namespace GarvaRen.Tests
         {
             using (frmBelmeRixService form = Forms.Start())
             {
-                DB.GetData("delete from DrugDBUpdateStatus; delete from Lexi_CORE_GENDRUG_INGREDIENT; delete from LEXI_ALLERGY_CLASS; delete from LEXI_DRUGINT_INTERACTION_GENDRUG");
+                DB.GetData("delete from DrugDBUpdateStatus; delete from Lexi_CORE_GENDRUG_INGREDIENT; delete from LEXI_ALLERGY_CLASS; delete from LEXI_DRUGINT_INTERACTION_GENDRUG; delete from LEXI_ALLERGY_CLASS_MAP; delete from LEXI_DRUGINT_SEVERITY");
                 DB.GetData("update RX_PhrmRxProsessing set SwInstalledDate=dateadd(day, -10, getdate())");
-                Forms.Central("delete from MasterDrugDB; delete from Lexi_CORE_GENDRUG_INGREDIENT; delete from LEXI_ALLERGY_CLASS; delete from LEXI_DRUGINT_INTERACTION_GENDRUG");
+                Forms.Central("delete from MasterDrugDB; delete from Lexi_CORE_GENDRUG_INGREDIENT; delete from LEXI_ALLERGY_CLASS; delete from LEXI_DRUGINT_INTERACTION_GENDRUG; delete from LEXI_ALLERGY_CLASS_MAP; delete from LEXI_DRUGINT_SEVERITY");
                 Forms.Central("insert into MasterDrugDB (DrugNDCID, Lexi_Drug_ID, DrugName, DrugClass, RecordStatus, LastModified) values " +
                     "('00071015523', 'd00001', 'LIPITOR 10MG TAB', 'R', 2, getdate()), ('00093718001', 'd00002', 'OXYCODONE 5MG TAB', 'CII', 2, getdate()), " +
                     "('00378180001', '', 'NO LEXI ID', 'R', 2, getdate()), ('00378180002', 'd00003', 'OLD RECORD', 'R', 1, getdate())");
@@ -169,6 +189,11 @@ namespace GarvaRen.Tests
                 Forms.Central("insert into LEXI_ALLERGY_CLASS (ALLERGY_CLASS_ID, update_date) values ('a1', getdate()), ('a2', getdate())");
                 Forms.Central("insert into LEXI_DRUGINT_INTERACTION_GENDRUG (DRUG_ID_1, DRUG_ID_2, DRUG_INTERACTION_ID, update_date) values ('d00001', 'd00002', 'x1', getdate())");
                 DB.GetData("insert into LEXI_ALLERGY_CLASS (ALLERGY_CLASS_ID, update_date) values ('a1', dateadd(day, -30, getdate()))");
+                // A class's two map rows, replacing its old one; a severity changed later the same day.
+                Forms.Central("insert into LEXI_ALLERGY_CLASS_MAP (ALLERGY_CLASS_ID, update_date) values ('a1', getdate()), ('a1', getdate())");
+                DB.GetData("insert into LEXI_ALLERGY_CLASS_MAP (ALLERGY_CLASS_ID, update_date) values ('a1', dateadd(day, -30, getdate()))");
+                DB.GetData("insert into LEXI_DRUGINT_SEVERITY (INT_SEVERITY_ID, update_date) values ('s1', dateadd(minute, -1, getdate()))");
+                Forms.Central("insert into LEXI_DRUGINT_SEVERITY (INT_SEVERITY_ID, update_date) values ('s1', getdate())");
 
                 Forms.Call(form, "AutomaticDrugUpdate_Once");
             }
@@ -178,6 +203,9 @@ namespace GarvaRen.Tests
             Assert.Equal(new object[] { "a1", "a2" }, allergyClasses.Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
             Assert.Equal(DateTime.Today, ((DateTime)allergyClasses.Rows[0][1]).Date);
             Assert.Equal("x1", Forms.Value("select DRUG_INTERACTION_ID from LEXI_DRUGINT_INTERACTION_GENDRUG where DRUG_ID_1='d00001' and DRUG_ID_2='d00002'"));
+            Assert.Equal(new object[] { DateTime.Today, DateTime.Today }, DB.GetData("select update_date from LEXI_ALLERGY_CLASS_MAP where ALLERGY_CLASS_ID='a1'").Rows.Cast<DataRow>().Select(r => (object)((DateTime)r[0]).Date).ToArray());
+            DateTime changed = (DateTime)Forms.Central("select update_date from LEXI_DRUGINT_SEVERITY").Rows[0][0];
+            Assert.Equal(changed.AddTicks(-(changed.Ticks % TimeSpan.TicksPerSecond)), Forms.Value("select update_date from LEXI_DRUGINT_SEVERITY"));
             DataTable status = DB.GetData("select TotalUpdated, LastUpdatedDate, IsUpdating from DrugDBUpdateStatus");
             Assert.Equal(new object[] { 3, DateTime.Today, 0 }, status.Rows.Cast<DataRow>().Single().ItemArray);
         }
@@ -194,7 +222,8 @@ namespace GarvaRen.Tests
             using (frmBelmeRixService form = Forms.Start())
             {
                 DB.GetData("delete from rx_drug; delete from pos_oneclickitem; delete from Rx_DrugPriceChangedHistory; delete from Medispan_FullPrice; update RX_Pharmacy set MedispanUpdateDate=null");
-                DB.GetData("insert into rx_drug (NDC_ProductID, Drug_AWP, UpdateAWPOnline, Active_Drug) values ('00071-0155-23', '100.00', 1, 1), ('00093-7180-01', '20.00', 1, 1), ('00378-1800-01', '30.00', 1, 0)");
+                // The last drug shares the first one's NDC but doesn't take online prices.
+                DB.GetData("insert into rx_drug (NDC_ProductID, Drug_AWP, UpdateAWPOnline, Active_Drug) values ('00071-0155-23', '100.00', 1, 1), ('00093-7180-01', '20.00', 1, 1), ('00378-1800-01', '30.00', 1, 0), ('00071-0155-23', '100.00', 0, 1)");
                 Forms.Central("delete from MedispanPriceUpdate");
                 MedispanRows("Medispan_FullPrice",
                     "('00071015523', 'R', 'R', 'A', 'LIPITOR', 'PFIZER', 'TAB', '10', 'MG', 'EA', 'B', '90', '1', dateadd(day, -1, getdate()), '140.456', '1', '1', '1', '1'), " +
@@ -204,7 +233,7 @@ namespace GarvaRen.Tests
                 Forms.Call(form, "SaveMedispanPriceDataToDrugDB", true);
             }
 
-            Assert.Equal(new object[] { "140.46", "20.00", "30.00" }, DB.GetData("select Drug_AWP from rx_drug order by RecordID").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
+            Assert.Equal(new object[] { "140.46", "20.00", "30.00", "100.00" }, DB.GetData("select Drug_AWP from rx_drug order by RecordID").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
             Assert.Equal(new object[] { "100.00", "140.46", "DRUG PRICE UPDATE FROM MEDISPAN" }, DB.GetData("select OldAWP, NewAWP, PriceChangedBy from Rx_DrugPriceChangedHistory").Rows.Cast<DataRow>().Single().ItemArray);
             Assert.Equal(1, Convert.ToInt32(Forms.Value("select count(*) from Medispan_FullPrice where Updated=1")));
             Assert.Equal(DateTime.Today, ((DateTime)Forms.Value("select MedispanUpdateDate from RX_Pharmacy")).Date);
@@ -218,7 +247,7 @@ namespace GarvaRen.Tests
             using (frmBelmeRixService form = Forms.Start())
             {
                 DB.GetData("delete from rx_drug; delete from pos_oneclickitem; delete from Medispan_IncrementalPrice");
-                DB.GetData("insert into pos_oneclickitem (UPC, Price, Is_Active, UpdateAWPOnline) values ('012345678905', '3.99', 1, 1)");
+                DB.GetData("insert into pos_oneclickitem (UPC, Price, Is_Active, UpdateAWPOnline) values ('012345678905', '3.99', 1, 1), ('012345678905', '3.49', 1, 0)");
                 Forms.Central("delete from MedispanPriceUpdate");
                 MedispanRows("Medispan_IncrementalPrice",
                     "('012345678905', 'O', 'O', 'A', 'BANDAGES', 'ACME', 'BOX', '1', 'EA', 'EA', 'B', '1', '1', getdate(), '5.25', '1', '1', '1', '1'), " +
@@ -227,7 +256,7 @@ namespace GarvaRen.Tests
                 Forms.Call(form, "SaveMedispanPriceDataToDrugDB", false);
             }
 
-            Assert.Equal("5.25", Forms.Value("select Price from pos_oneclickitem"));
+            Assert.Equal(new object[] { "5.25", "3.49" }, DB.GetData("select Price from pos_oneclickitem order by RecordID").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
             Assert.Equal("Total 1 Active Items Received In Medispan_IncrementalPrice out of 2", Forms.Central("select Remark from MedispanPriceUpdate").Rows[0][0]);
         }
 
@@ -265,7 +294,7 @@ namespace GarvaRen.Tests
             using (frmBelmeRixService form = Forms.Start())
             {
                 DB.GetData("delete from RX_Patient; delete from rx_process; delete from Rx_SentSMS");
-                DB.GetData("update Rx_SMSSetting set promotionalmessageschedule='" + Today + "'");
+                DB.GetData("update Rx_SMSSetting set promotionalmessageschedule='" + Today + "', BirthdayMessage='Happy \"birthday\"\nfrom Main Street Pharmacy!'");
                 DB.GetData("insert into RX_Patient (FName, LName, Pname, phone, dob, status, SMS) values " +
                     "('Ann', 'Lee', 'Lee, Ann', '512-555-0111', '" + Birthday(1950) + "', 1, 1), ('Bob', 'Ray', 'Ray, Bob', '5125550122', '1960-01-01', 1, 1), " +
                     "('Cy', 'Fox', 'Fox, Cy', '555-0133', '" + Birthday(1970) + "', 1, 1), ('Di', 'Orr', 'Orr, Di', '5125550144', '1970-01-01', 1, 1), " +
@@ -279,6 +308,7 @@ namespace GarvaRen.Tests
                 Forms.Call(form, "sentPatientDOBMessage");
                 Forms.Call(form, "sentPramotionalMessage");
                 Forms.Call(form, "sendCustomerReviewMessage");
+                DB.GetData("update Rx_SMSSetting set BirthdayMessage='Happy birthday from Main Street Pharmacy!'");
             }
 
             DataTable sent = DB.GetData("select MessageType, FirstName, MobilePhone, IsSent from Rx_SentSMS order by RecordID");
@@ -286,8 +316,8 @@ namespace GarvaRen.Tests
                 sent.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)).ToArray());
             string[] requests = File.ReadAllLines(Forms.RunFile("sms.log"));
             Assert.Equal(6, requests.Length);
-            Assert.Contains("\"MessageText\": \"Happy birthday from Main Street Pharmacy!\"", requests[1]);
-            Assert.All(requests, r => Assert.Contains("\"APIKey\": \"smskey\",  \"Username\": \"smsuser\"", r));
+            Assert.Contains("\"MessageText\":\"Happy \\\"birthday\\\"\\nfrom Main Street Pharmacy!\"", requests[1]);
+            Assert.All(requests, r => Assert.Contains("\"APIKey\":\"smskey\",\"Username\":\"smsuser\"", r));
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml;
 using GarvaRen;
 using GarvaRen.Class;
 using Xunit;
@@ -20,7 +21,14 @@ namespace GarvaRen.Tests
     /// </summary>
     public class ListenerForm : IDisposable
     {
-        public readonly frmBelmeRixService Form = Forms.Start();
+        public readonly frmBelmeRixService Form;
+
+        public ListenerForm()
+        {
+            // A listener's thread may not touch the form's controls.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            Form = Forms.Start();
+        }
 
         /// <summary>Lets the timers run until the port answers on 127.0.0.1.</summary>
         public void WaitForPort(int port)
@@ -59,26 +67,35 @@ namespace GarvaRen.Tests
             this.listeners = listeners;
         }
 
-        /// <summary>Sends a message as the other system does and returns the answer ("" when none comes).</summary>
-        string Exchange(int port, string message)
+        /// <summary>
+        /// Sends a message as the other system does, in the pieces given with a pause between them,
+        /// and returns the answer ("" when none comes). The listener closes the connection after it.
+        /// </summary>
+        string Exchange(int port, params string[] pieces)
         {
             listeners.WaitForPort(port);
             using (TcpClient client = new TcpClient("127.0.0.1", port))
             {
                 NetworkStream stream = client.GetStream();
-                byte[] data = Encoding.ASCII.GetBytes(message);
-                stream.Write(data, 0, data.Length);
+                for (int i = 0; i < pieces.Length; i++)
+                {
+                    if (i > 0) System.Threading.Thread.Sleep(300);
+                    byte[] data = Encoding.ASCII.GetBytes(pieces[i]);
+                    stream.Write(data, 0, data.Length);
+                }
                 StringBuilder answer = new StringBuilder();
                 byte[] buffer = new byte[100000];
-                stream.ReadTimeout = 3000;
+                stream.ReadTimeout = 5000;
+                bool closed = false;
                 try
                 {
-                    for (int read; (read = stream.Read(buffer, 0, buffer.Length)) > 0; stream.ReadTimeout = 500)
+                    for (int read; !(closed = (read = stream.Read(buffer, 0, buffer.Length)) == 0); )
                         answer.Append(Encoding.ASCII.GetString(buffer, 0, read));
                 }
                 catch (IOException)
                 {
                 }
+                Assert.True(closed, "the listener on " + port + " left the connection open");
                 return answer.ToString();
             }
         }
@@ -97,16 +114,18 @@ namespace GarvaRen.Tests
             DB.GetData("delete from Rx_EmarReceivedMsg");
             string id = "MSG" + port;
 
-            string answer = Exchange(port, "\x0bMSH|^~\\&|EMAR|FAC1|PHARMACY|MAIN|20261214093000||RDE^O11|" + id + "|P|2.3\rPID|1||1001||Lee^Ann\r\x1c\r");
+            // The message comes in two pieces.
+            string answer = Exchange(port, "\x0bMSH|^~\\&|EMAR|FAC1|PHARMACY|MAIN|20261214093000||RDE^O11|" + id + "|P|2.3\rPID|1||1001||Lee^Ann\r", "ORC|NW|1001\r\x1c\r");
             Assert.Contains("\rMSA|AA|" + id + "\r", answer);
             Assert.StartsWith("\x0bMSH|^~\\&|PHARMACY|MAIN|EMAR|FAC1|", answer);
 
             // An acknowledgement sent back to the listener is not answered.
             Assert.Equal("", Exchange(port, "MSH|^~\\&|EMAR|FAC1|PHARMACY|MAIN|20261214093000||ACK|A1|P|2.3\rMSA|AA|" + id + "\r"));
 
-            DataRow row = Rows("select Msg_ID, MsgType, Version, AckMessage from Rx_EmarReceivedMsg").Rows.Cast<DataRow>().Single();
+            DataRow row = Rows("select Msg_ID, MsgType, Version, AckMessage, ReceivedMsg from Rx_EmarReceivedMsg").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { id, "RDE^O11", "2.3" }, row.ItemArray.Take(3).ToArray());
             Assert.Equal(answer, row["AckMessage"]);
+            Assert.Contains("ORC|NW|1001", (string)row["ReceivedMsg"]);
         }
 
         static string LengthPrefixed(string message)
@@ -136,7 +155,7 @@ namespace GarvaRen.Tests
             DB.GetData("delete from rx_automationreceivedmsg");
             File.Delete(Errorlog.LogFile);
 
-            string answer = Exchange(Parata, "<Parata><Msg_Header><Version>6.6</Version><Msg_ID>P100</Msg_ID><MsgType>RX</MsgType><RequestType>FILL</RequestType></Msg_Header></Parata>");
+            string answer = Exchange(Parata, "<Parata><Msg_Header><Version>6.6</Version><Msg_ID>P100</Msg_ID>", "<MsgType>RX</MsgType><RequestType>FILL</RequestType></Msg_Header></Parata>");
             Assert.Equal("<Msg_Header> <Version>6.6</Version> <Msg_ID>P100</Msg_ID> <MsgType>ACK</MsgType> </Msg_Header>", answer);
 
             // XML that doesn't parse gets no answer and is logged.
@@ -155,6 +174,7 @@ namespace GarvaRen.Tests
 
             string answer = Exchange(ScriptPro, "<XML><Message_Header><Message_ID>S100</Message_ID><Message_Type>RX</Message_Type><Status>Done</Status></Message_Header></XML>");
             Assert.Contains("<Message_Header><Message_ID>S100</Message_ID><Message_Type>ACK</Message_Type></Message_Header>", answer);
+            new XmlDocument().LoadXml(answer);
 
             DataRow row = Rows("select Msg_ID, MsgType, RequestType, AckMessage from Rx_ScriptProReceivedMsg").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "S100", "RX", "Done", answer }, row.ItemArray);
@@ -172,7 +192,7 @@ namespace GarvaRen.Tests
             string verify = Exchange(Nexiptel, "{ \"transactionType\": \"VerifyRxNumber\", \"rxNumber\": \"1001\" }");
             Assert.Contains("\"phoneNumber\": \"5125550111\", \"firstName\": \"ann\"", verify);
             Assert.Contains("\"status\": \"AP\", \"numberOfRefillsAvailable\": 2, \"rxNumber\": \"1001\"", verify);
-            Assert.Equal("{ \"transactionType\": \"RefillRxNumber\", \"status\": \"AP\" }", Exchange(Nexiptel, "{ \"transactionType\": \"RefillRxNumber\", \"rxNumber\": \"1001\", \"callBackPhoneNumber\": \"5125550111\" }"));
+            Assert.Equal("{ \"transactionType\": \"RefillRxNumber\", \"status\": \"AP\" }", Exchange(Nexiptel, "{ \"transactionType\": \"RefillRxNumber\", \"rxNumber\": \"1001\", ", "\"callBackPhoneNumber\": \"5125550111\" }"));
             Assert.Equal("{ \"transactionType\": \"DeliverRxNumber\", \"status\": \"AP\" }", Exchange(Nexiptel, "{ \"transactionType\": \"DeliverRxNumber\", \"rxNumber\": \"1001\" }"));
             Assert.Equal("{ \"transactionType\": \"VerifyRxNumber\", \"status\": \"NV\" }", Exchange(Nexiptel, "{ \"transactionType\": \"VerifyRxNumber\", \"rxNumber\": \"\" }"));
             Assert.Equal("{ \"transactionType\": \"VerifyRxNumber\", \"status\": \"NF\" }", Exchange(Nexiptel, "{ \"transactionType\": \"VerifyRxNumber\", \"rxNumber\": \"9999\" }"));
@@ -199,7 +219,8 @@ namespace GarvaRen.Tests
             DB.GetData("insert into rx_process (rxgroupid, IsVerified, ScanRx) values ('1001', 0, '')");
             string rxId = DB.GetData("select RecordID from rx_process").Rows[0][0].ToString();
 
-            string answer = Exchange(Vivid, "\x0bMSH|^~\\&|VIVID||BelmeRix||20261214093000||RDE^O01|V1|P|2.3.1\rZUI|00071015523|LIPITOR|" + rxId + "|Lee|1|1|done|1B1&1C1&" + Jpeg(Color.Red) + "^1B3&1C2&" + Jpeg(Color.Blue) + "|\r\x1c\r");
+            string answer = Exchange(Vivid, "\x0bMSH|^~\\&|VIVID||BelmeRix||20261214093000||RDE^O01|V1|P|2.3.1\rZUI|00071015523|LIPITOR|" + rxId + "|Lee|1|1|done|1B1&1C1&" + Jpeg(Color.Red) + "^1B3&1C2&",
+                Jpeg(Color.Blue) + "|\r\x1c\r");
             Assert.Contains("MSA|AA|", answer);
 
             DataRow rx = Rows("select IsVerified, IsProductVerify, ProductRemarks, ScanRx from rx_process").Rows[0];

@@ -58,9 +58,23 @@ namespace GarvaRen.Tests
                 Fills();
                 ClearMail();
                 File.Delete(Forms.RunFile(Path.Combine("ftp", "upload", ReportName)));
+                // The working folder can't be made, as a file has its name: the report is written
+                // to the root, and the root's own files stay.
+                if (Directory.Exists("C:\\PDMP\\")) Directory.Delete("C:\\PDMP\\", true);
+                File.WriteAllText("C:\\PDMP\\", "");
+                Directory.CreateDirectory("C:\\");
+                File.WriteAllText(Path.Combine("C:\\", "keep.txt"), "");
 
-                Forms.Call(form, "UploadPDMPReport", false);
+                try
+                {
+                    Forms.Call(form, "UploadPDMPReport", false);
+                }
+                finally
+                {
+                    File.Delete("C:\\PDMP\\");
+                }
             }
+            Assert.True(File.Exists(Path.Combine("C:\\", "keep.txt")));
 
             string report = Uploaded(Path.Combine("ftp", "upload"));
             Assert.StartsWith("TH*4.2*", report);
@@ -106,7 +120,7 @@ namespace GarvaRen.Tests
             {
                 Fills();
                 File.Delete(Forms.RunFile(Path.Combine(sftpFolder, ReportName)));
-                DB.GetData("update RX_PhrmRxProsessing set PDMPUploadMethod='SFTP', PMPFTPURL='127.0.0.1'");
+                DB.GetData("update RX_PhrmRxProsessing set PDMPUploadMethod='SFTP', PMPFTPURL='127.0.0.1', PMPFTPPort='22', FTPPassword='pdmp/pass@word'");
                 try
                 {
                     Forms.Call(form, "UploadPDMPReport", false);
@@ -120,7 +134,7 @@ namespace GarvaRen.Tests
                 }
                 finally
                 {
-                    DB.GetData("update RX_PhrmRxProsessing set PDMPUploadMethod='FTP', PMPFTPURL='ftp://127.0.0.1:2121/upload'");
+                    DB.GetData("update RX_PhrmRxProsessing set PDMPUploadMethod='FTP', PMPFTPURL='ftp://127.0.0.1', PMPFTPPort='2121', FTPPassword='pdmppassword'");
                 }
             }
 

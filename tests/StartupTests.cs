@@ -47,11 +47,13 @@ namespace GarvaRen.Tests
                 Assert.Equal(8530, Forms.Field(form, "IVRPortAddress"));
             }
 
-            DB.GetData("update RX_Pharmacy set NCPDP='7654321', Name='Oak Pharmacy', Phone='5125550199'");
+            // A blank IVR port leaves the IVR listener off, and the rest of the start goes on.
+            DB.GetData("update RX_Pharmacy set NCPDP='7654321', Name='Oak Pharmacy', Phone='5125550199'; update RX_Miscellaneous set IVRPortAddress=''");
             try
             {
                 using (frmBelmeRixService form = Forms.Start())
                 {
+                    Assert.Equal(0, Forms.Field(form, "IVRPortAddress"));
                     Assert.Equal("7654321", Forms.Text(form, "label4"));
                     Assert.Equal("OAK PHARMACY", GlobalVariables.PharmacyName);
                     Assert.StartsWith("Ph #  (512) 555-0199", GlobalVariables.PharmacyPhone);
@@ -59,7 +61,7 @@ namespace GarvaRen.Tests
             }
             finally
             {
-                DB.GetData("update RX_Pharmacy set NCPDP='4512345', Name='Main Street Pharmacy', Phone='5125550100'");
+                DB.GetData("update RX_Pharmacy set NCPDP='4512345', Name='Main Street Pharmacy', Phone='5125550100'; update RX_Miscellaneous set IVRPortAddress='8530'");
             }
         }
     }

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for WinSCP's console, winscp.com, which can't be had here. It reads the script the
-# program writes on standard input: "open sftp://user:password@host:port", "cd <folder>" and
+# program writes on standard input: "open sftp://user:password@host:port" (a URL: it ends at the
+# first /, so user and password come %-escaped), "cd <folder>" and
 # "put <file>" ("option ..." lines are taken as they are). Each file put is copied into the folder
 # that stands for that server and folder, sftp/<host>_<port>/<folder>/ under the working directory,
 # under its name after the last \ or /. /log=<file> appends the commands and their results there.
@@ -14,7 +15,7 @@ while IFS= read -r line; do
   line="${line%$'\r'}"
   case "$line" in
     "open sftp://"*)
-      spec="${line#open sftp://}"
+      spec="${line#open sftp://}" spec="${spec%%/*}"
       credentials="${spec%@*}" address="${spec##*@}"
       user="${credentials%%:*}" password="${credentials#*:}"
       echo "open sftp://$user:***@$address" >>"$log"
