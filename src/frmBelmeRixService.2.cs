@@ -161,7 +161,10 @@ namespace GarvaRen
                             {
                                 DB.GetData("insert into  Lexi_CORE_GENDRUG_INGREDIENT (DRUG_ID,INGREDIENT_DRUG_ID,CREATE_DATE,UPDATE_DATE) values(" + SqlLiteral(dr["DRUG_ID"].ToString()) + "," + SqlLiteral(dr["INGREDIENT_DRUG_ID"].ToString()) + "," + SqlLiteral(dr["CREATE_DATE"].ToString()) + "," + SqlLiteral(dr["UPDATE_DATE"].ToString()) + ")");
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                Errorlog.WriteError("frmBelmeRixService", "LexiUpdateGenericIngediant", ex.Message, ex);
+                            }
                         }
                     }
                 }
@@ -205,7 +208,11 @@ namespace GarvaRen
                                             {
                                                 SureScriptWebRef.GetVendorData(ClsGeneral.EncodePassword("update sup_vendordrugpricedetail set IsSentToClient=1 where  isnull(IsSentToClient,0)=0 and isnull(customeraccountnumber,'') = '" + drVendorDetail["CustomerAccountNumber"].ToString().Trim() + "' and lower(isnull(VendorAccNo,''))='" + drVendorDetail["VendorDrugPriceAccNo"].ToString().ToLower().Trim() + "' "), ClsGeneral.EncodePassword(drVendorDetail["VendorAccountNumber"].ToString().Trim()), ClsGeneral.EncodePassword(drVendorDetail["VendorSFTPLogin"].ToString().Trim()), ClsGeneral.EncodePassword(drVendorDetail["VendorSFTPPassword"].ToString().Trim()));
                                             }
-                                            catch { }
+                                            catch
+                                            {
+                                                // Rows the centre still holds as unsent come again: they are saved then, not twice.
+                                                throw;
+                                            }
                                         }
                                         SaveAutoDrugPriceData(dtVendorDrugPriceResult);
                                         UpdateDrugPriceAutomatic();

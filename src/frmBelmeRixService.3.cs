@@ -140,8 +140,10 @@ namespace GarvaRen
                     }
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Errorlog.WriteError("GarvaRen", "AutoBackupToCloud", ex.Message, ex);
+            }
         }
 
         public void Database_Backup()
@@ -254,9 +256,9 @@ namespace GarvaRen
                             x.WaitForExit();
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        Errorlog.WriteError("GarvaRen", "ConvertFileToZip", ex.Message, ex);
                     }
                 }
                 else
@@ -576,7 +578,9 @@ namespace GarvaRen
                             DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBPassword);
                         }
                         catch (Exception ex)
-                        { }
+                        {
+                            Errorlog.WriteError("ProcessFiles", "SaveMedispanPriceDataToDrugDB", ex.Message, ex);
+                        }
                     }
                 }
                 else
@@ -650,7 +654,9 @@ namespace GarvaRen
                             DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBPassword);
                         }
                         catch (Exception ex)
-                        { }
+                        {
+                            Errorlog.WriteError("ProcessFiles", "SaveMedispanPriceDataToDrugDB", ex.Message, ex);
+                        }
                     }
                 }
             }

@@ -99,7 +99,7 @@ namespace GarvaRen
                     try
                     {
                         string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP URL saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                     }
                     catch { }
                     DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP URL saved in BelmeRix Rx Setting')");
@@ -130,7 +130,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP FTP/SFTP User Name saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP FTP/SFTP User Name saved in BelmeRix Rx Setting')");
@@ -143,7 +143,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP FTP/SFTP Password saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP FTP/SFTP Password saved in BelmeRix Rx Setting')");
@@ -156,7 +156,7 @@ namespace GarvaRen
                         try
                     {
                         string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP Upload Directory saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                     }
                     catch { }
                     DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP Upload Directory saved in BelmeRix Rx Setting')");
@@ -318,7 +318,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed')");
@@ -354,7 +354,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed')");

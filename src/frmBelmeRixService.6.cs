@@ -88,8 +88,7 @@ namespace GarvaRen
                             if (LName != "" && FName != "" && MobilePhone.Length == 10)
                             {
                                 string errormessage = "";
-                                sendSMSUsingEveryware(dtGetSMSSetting, MeaageTypeStr.Trim(), PatientID.Trim(), "0", "0", false, "", FName.Trim(), LName.Trim(), MobilePhone.Replace("-", "").Replace("'", "").Trim(), WillCallRx.Trim(), ref errormessage);
-                                
+                                if (sendSMSUsingEveryware(dtGetSMSSetting, MeaageTypeStr.Trim(), PatientID.Trim(), "0", "0", false, "", FName.Trim(), LName.Trim(), MobilePhone.Replace("-", "").Replace("'", "").Trim(), WillCallRx.Trim(), ref errormessage))
                                 N = N + 1;
                                 
                             }

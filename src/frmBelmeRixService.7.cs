@@ -138,7 +138,7 @@ namespace GarvaRen
                                         status = "IP";
                                 }
                             }
-                            catch { }
+                            catch { status = "IE"; }
                             ackmessage = "{ \"transactionType\": \"" + trn + "\", \"phoneNumber\": \"" + dt.Rows[0]["Phone"].ToString().Replace("-", "").Trim() + "\", \"firstName\": \"" + dt.Rows[0]["FName"].ToString().ToLower().Trim() + "\", \"lastName\": \"" + dt.Rows[0]["LName"].ToString().ToLower().Trim() + "\", \"lastPrescriptionFillDate\": \"" + Convert.ToDateTime(dt.Rows[0]["fill_date"].ToString().Trim()).ToString("yyyyMMdd") + "\", \"supplyDays\": " + dt.Rows[0]["Days"].ToString().Trim() + ", \"status\": \"" + status + "\", \"numberOfRefillsAvailable\": " + dt.Rows[0]["Refill"].ToString().Trim() + ", \"rxNumber\": \"" + dt.Rows[0]["RxNo"].ToString().Trim() + "\", \"oldRxNumber\": \"\",  \"canDeliver\": true, \"preferredLanguage\": \"ENG\",  \"messagingPreference\": \"CALL\",   \"homePhoneNumber\": \"\", \"mobilePhoneNumber\": \"" + dt.Rows[0]["Cell_Phone"].ToString().Replace("-", "").Trim() + "\", \"workPhoneNumber\": \"" + dt.Rows[0]["Work_Phone"].ToString().Replace("-", "").Trim() + "\" }";
                         }
                         else
@@ -216,7 +216,7 @@ namespace GarvaRen
                                         status = "IP";
                                 }
                             }
-                            catch { }
+                            catch { status = "IE"; }
                             ackmessage = "{ \"transactionType\": \"" + trn + "\", \"status\": \"" + status + "\" }";
                         }
                         else
@@ -307,7 +307,10 @@ namespace GarvaRen
                                         preference + "','" + nte.Replace("'", "") + "','" + trn.Replace("'", "") + "','" + rxnum.Replace("'", "") + "','" + sendRefillRequestToPrescriber.Replace("'", "") + "','" + callBackPhoneNumber.Replace("'", "") + "','" + callBackPhoneNumberType.Replace("'", "") + "','" + updatePhoneNumberInPatientProfile.Replace("'", "") + "','" + msg.Replace("'", "") + "','" + ackmessage.Replace("'", "''") + "',getdate())";
                     DB.ExecuteQuery(insert_Q);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Errorlog.WriteError("NexiptelService", "SaveNexiptelMessage", ex.Message, ex);
+                }
             }
             catch (Exception ex)
             {

@@ -165,7 +165,7 @@ namespace GarvaRen
                                 DB.GetData("Insert into ttransactions (rphid,TransID,RefID,[Desc],CreatedDate,CreatedBy) values('1',46,'" + RxID + "','RX Auto RPH Verified by VIVID',getdate(),'1')");
                             }
                            
-                            string ImgData = CMDS[8].ToString().Replace("'", "''");
+                            string ImgData = CMDS.Length > 8 ? CMDS[8].ToString().Replace("'", "''") : "";
                             if (ImgData != "")
                             {
                                 string imagefilenameFORRX = "";
@@ -205,6 +205,8 @@ namespace GarvaRen
 
                                                 imagefilenameFORRX += imagefilename + ",";
                                                 GenerateThumbNail(ScanImgg, dir + "\\thumb_" + imagefilename, 100, false);
+                                                ScanImgg.Dispose();
+                                                ImageMS.Dispose();
                                             }
                                         }
                                         catch
@@ -244,7 +246,7 @@ namespace GarvaRen
                 ackmessage = "MSA|" + AckCode + "|" + GlobalData.GlobalVariables.CurrentDate.ToString("yyyyMMddHHmmss") + "||";
                 ackmessage = (char)MLLP_START_CHARACTER + ackHeader + (char)MLLP_LAST_END_CHARACTER + ackmessage + (char)MLLP_LAST_END_CHARACTER + (char)28;
 
-                string logStr3 = "insert into Rx_VividReceivedMsg(VividImageFileName,NDC,Patient,RxNo,RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + imagefilename + "','" + NDC + "','" + Drugname + "','" + PatientLastName + "','" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + Action.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";
+                string logStr3 = "insert into Rx_VividReceivedMsg(VividImageFileName,NDC,Patient,RxNo,RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + imagefilename + "','" + NDC + "','" + PatientLastName + "','" + RxID + "','" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + Action.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";
                 DB.ExecuteQuery(logStr3);
 
             }

@@ -63,8 +63,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                     GlobalVariables.PhAddress = dta.Rows[0]["PhAddress"].ToString().Replace("\r\n\r\n\r\n\r\n\r\n", "\r\n").Replace("\r\n\r\n\r\n\r\n", "\r\n").Replace("\r\n\r\n\r\n", "\r\n").Replace("\r\n\r\n", "\r\n").Replace("  ", " ").Trim();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
             }
 
             // If RX_EmailSetting has no rows, host, port and timer keep their current values. The
@@ -136,8 +137,8 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
                 }
 
-                // Each settings table has its own empty catch. A failure in one leaves its fields
-                // unchanged and does not stop the others.
+                // Each settings table has its own catch. A failure in one is logged, leaves its
+                // fields unchanged and does not stop the others.
                 try
                 {
                     DataTable Automation = DB.GetData("Select *  from rx_automationsetting where Active='1'");
@@ -157,8 +158,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
                 }
 
                 try
@@ -178,8 +180,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
                 }
 
                 try
@@ -199,8 +202,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
                 }
 
                 try
@@ -220,8 +224,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
                 }
             }
             catch (Exception Exp)

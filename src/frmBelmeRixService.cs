@@ -363,7 +363,7 @@ namespace GarvaRen
                     //Receive length of incomming message
                     int recvLength = ((Socket)handler).Receive(lip);
 
-                    Int32 len = (((int)lip[3]) + (((int)lip[2]) << 8) + (((int)lip[1]) << 16) + (((int)lip[0]) * 1677216));
+                    Int32 len = (((int)lip[3]) + (((int)lip[2]) << 8) + (((int)lip[1]) << 16) + (((int)lip[0]) * 16777216));
                     Int32 rec_length = len - 4;
                     if (rec_length < 0)
                     {
@@ -399,9 +399,9 @@ namespace GarvaRen
                     Int32 lenVal = byData.Length + 4;
 
 
-                    lip[0] = Convert.ToByte((Int32)lenVal / (Int32)1677216);
+                    lip[0] = Convert.ToByte((Int32)lenVal / (Int32)16777216);
 
-                    lenVal = lenVal - ((Int32)lip[0] * 1677216);
+                    lenVal = lenVal - ((Int32)lip[0] * 16777216);
 
                     lip[1] = Convert.ToByte((Int32)lenVal / (Int32)65536);
 
@@ -426,6 +426,10 @@ namespace GarvaRen
                 catch (Exception ex)
                 {
                     Errorlog.WriteError("IVR", "getIVRMessage", ex.Message, ex);
+                }
+                finally
+                {
+                    ((Socket)handler).Close();
                 }
             }
         }
@@ -914,7 +918,7 @@ namespace GarvaRen
                         }
                         try
                         {
-                            DB.GetData("update DrugDBUpdateStatus set IsUpdating=0 where LastUpdatedDate = '" + ResUpdatedDate.Date.ToString("MM-dd-yyyy") + "';Delete from DrugDBUpdateStatus where ID not in (" + updateID + ")");
+                            DB.GetData("update DrugDBUpdateStatus set IsUpdating=0 where LastUpdatedDate = '" + ResUpdatedDate.Date.ToString("MM-dd-yyyy") + "'" + (updateID != "0" ? ";Delete from DrugDBUpdateStatus where ID not in (" + updateID + ")" : ""));
                         }
                         catch { }
                     }
