@@ -31,16 +31,14 @@ namespace GarvaRen
                 if (NDC.Trim() == "")
                     return;
 
-                System.Data.DataTable DataSet = new DataTable();
+                DataTable dtDrug = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
 
-                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
-
-                foreach (DataRow DataRow in DataSet.Rows)
+                foreach (DataRow drHist in dtDrug.Rows)
                 {
                     try
                     {
                         DB.GetData("insert into Rx_DrugPriceChangedHistory (PriceType,DrugID,NDC,AWP,AWPUpdatedDate,PriceChangedBy,CreatedBy,CreatedDate,OldAWP,OldAWPDate,NewAWP,NewAWPDate)  values" +
-                                                                    "('AWP','" + DataRow["RecordID"].ToString().Trim() + "','" + DataRow["NDC"].ToString().Trim() + "','" + DataRow["Drug_AWP"].ToString().Trim() + "','" + DataRow["AWPUpdatedDate"].ToString().Trim() + "','PRICE UPDATE FROM WH','000',getdate(),'" + DataRow["Drug_AWP"].ToString().Trim() + "','" + DataRow["AWPUpdatedDate"].ToString().Trim() + "','" + (AWP ?? "").Replace("'", "''") + "',GETDATE())");
+                                                                    "('AWP','" + drHist["RecordID"].ToString().Trim() + "','" + drHist["NDC"].ToString().Trim() + "','" + drHist["Drug_AWP"].ToString().Trim() + "','" + drHist["AWPUpdatedDate"].ToString().Trim() + "','PRICE UPDATE FROM WH','000',getdate(),'" + drHist["Drug_AWP"].ToString().Trim() + "','" + drHist["AWPUpdatedDate"].ToString().Trim() + "','" + (AWP ?? "").Replace("'", "''") + "',GETDATE())");
                     }
                     catch (Exception ex)
                     { }
@@ -374,21 +372,21 @@ namespace GarvaRen
 
                 if (HLSServiceRef == null) HLSServiceRef = new HLSWebRef.HLSWebService();
 
-                DataTable DataSet = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("GetODBPriceUpdate '" + strNCPDP.Replace("'", "''") + "'"), HLSWebServiceUsername, HLSWebServicePassword);
-                if (DataSet != null)
+                DataTable dtPrice = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("GetODBPriceUpdate '" + strNCPDP.Replace("'", "''") + "'"), HLSWebServiceUsername, HLSWebServicePassword);
+                if (dtPrice != null)
                 {
-                    if (DataSet.Rows.Count > 0)
+                    if (dtPrice.Rows.Count > 0)
                     {
-                        int intPFullcheckf_F_Total_Update = 0;
+                        int intTotalUpdated = 0;
                         String NDC = "";
                         String AWP = "";
                         DataTable RecordIDTable = new DataTable();
-                        foreach (DataRow DataRow in DataSet.Rows)
+                        foreach (DataRow drPrice in dtPrice.Rows)
                         {
                             try
                             {
-                                NDC = DataRow["NDC"].ToString().Replace("-", "").Replace("'", "").Trim();
-                                AWP = DataRow["AWP"].ToString().Replace("'", "").Trim();
+                                NDC = drPrice["NDC"].ToString().Replace("-", "").Replace("'", "").Trim();
+                                AWP = drPrice["AWP"].ToString().Replace("'", "").Trim();
 
                                 if (NDC.Trim() == "")
                                 {
@@ -423,14 +421,14 @@ namespace GarvaRen
 
                                     DB.GetData("insert into ODB_PriceUpdate(NDC,AWP,CreatedDate,CreatedBy) values('" + NDC + "','" + AWP + "',getdate(),'ODB Price Update Service')");
 
-                                    intPFullcheckf_F_Total_Update++;
+                                    intTotalUpdated++;
                                 }
                             }
                             catch
                             { }
                         }
-                        HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("update ODB_PriceUpdate_Pharmacy set LastUpdateDate=GETDATE(),LastUpdatedNoOfDrug='" + intPFullcheckf_F_Total_Update.ToString() + "' where NCPDP='" + strNCPDP.Replace("'", "''") + "' "), HLSWebServiceUsername, HLSWebServicePassword);
-                        DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('GarvaRen','Total - " + intPFullcheckf_F_Total_Update.ToString() + " Items Updated From ODB Price Updates')");
+                        HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("update ODB_PriceUpdate_Pharmacy set LastUpdateDate=GETDATE(),LastUpdatedNoOfDrug='" + intTotalUpdated.ToString() + "' where NCPDP='" + strNCPDP.Replace("'", "''") + "' "), HLSWebServiceUsername, HLSWebServicePassword);
+                        DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('GarvaRen','Total - " + intTotalUpdated.ToString() + " Items Updated From ODB Price Updates')");
                     }
                 }
             }
@@ -447,16 +445,14 @@ namespace GarvaRen
                 if (NDC.Trim() == "")
                     return;
 
-                System.Data.DataTable DataSet = new DataTable();
+                DataTable dtDrug = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
 
-                DataSet = DB.GetData("select Drug_AWP,isnull(AWPUpdatedDate,'') AWPUpdatedDate,replace(NDC_ProductID,'-','') NDC,RecordID from rx_drug where replace(NDC_ProductID,'-','') = replace('" + NDC.Replace("'", "''") + "','-','') and isnull(UpdateAWPOnline,'0') = 1");
-
-                foreach (DataRow DataRow in DataSet.Rows)
+                foreach (DataRow drHist in dtDrug.Rows)
                 {
                     try
                     {
                         DB.GetData("insert into Rx_DrugPriceChangedHistory (PriceType,DrugID,NDC,AWP,AWPUpdatedDate,PriceChangedBy,CreatedBy,CreatedDate,OldAWP,OldAWPDate,NewAWP,NewAWPDate)  values" +
-                                                                    "('AWP','" + DataRow["RecordID"].ToString().Trim() + "','" + DataRow["NDC"].ToString().Trim() + "','" + DataRow["Drug_AWP"].ToString().Trim() + "','" + DataRow["AWPUpdatedDate"].ToString().Trim() + "','PRICE UPDATE FROM ODB','000',getdate(),'" + DataRow["Drug_AWP"].ToString().Trim() + "','" + DataRow["AWPUpdatedDate"].ToString().Trim() + "','" + (AWP ?? "").Replace("'", "''") + "',GETDATE())");
+                                                                    "('AWP','" + drHist["RecordID"].ToString().Trim() + "','" + drHist["NDC"].ToString().Trim() + "','" + drHist["Drug_AWP"].ToString().Trim() + "','" + drHist["AWPUpdatedDate"].ToString().Trim() + "','PRICE UPDATE FROM ODB','000',getdate(),'" + drHist["Drug_AWP"].ToString().Trim() + "','" + drHist["AWPUpdatedDate"].ToString().Trim() + "','" + (AWP ?? "").Replace("'", "''") + "',GETDATE())");
                     }
                     catch (Exception ex)
                     { }
@@ -484,11 +480,11 @@ namespace GarvaRen
                 }
                 #endregion
 
-                string UpdateDBPassword = "";
+                string UpdateDBConnectionString = "";
                 DataTable dt_BugRaise = DB.GetData("select * from mModuleConfig where ModuleName = 'BugRaise'");
                 if (dt_BugRaise.Rows.Count > 0)
                 {
-                    UpdateDBPassword = ClsGeneral.DecodePassword(dt_BugRaise.Rows[0]["otherInfo"].ToString());
+                    UpdateDBConnectionString = ClsGeneral.DecodePassword(dt_BugRaise.Rows[0]["otherInfo"].ToString());
                 }
 
                 string UpdatedByPharmacy = "";
@@ -514,11 +510,11 @@ namespace GarvaRen
                     {
                         int intTotalUpdated = 0;
                         String ndc = "";
-                        foreach (DataRow DataRow in idSet.Rows)
+                        foreach (DataRow drNdc in idSet.Rows)
                         {
                             try
                             {
-                                ndc = DataRow["NDC"].ToString().Replace("-", "").Replace("'", "").Trim();
+                                ndc = drNdc["NDC"].ToString().Replace("-", "").Replace("'", "").Trim();
 
                                 if (!ClsGeneral.IsNumeric(ndc))
                                 {
@@ -526,11 +522,11 @@ namespace GarvaRen
                                 }
 
                                 if (HLSServiceRef == null) HLSServiceRef = new GarvaRen.HLSWebRef.HLSWebService();
-                                DataTable DataSet = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("select * from " + tableName + " where NDC='" + ndc + "' and CONVERT(datetime,convert(varchar(20),last_change_date,101))>=CONVERT(datetime,convert(varchar(20),DATEADD(dd,-7, getdate()),101)) and status ='A'"), HLSWebServiceUsername, HLSWebServicePassword);
-                                if (DataSet == null) return;
-                                if (DataSet.Rows.Count > 0)
+                                DataTable dtPrice = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("select * from " + tableName + " where NDC='" + ndc + "' and CONVERT(datetime,convert(varchar(20),last_change_date,101))>=CONVERT(datetime,convert(varchar(20),DATEADD(dd,-7, getdate()),101)) and status ='A'"), HLSWebServiceUsername, HLSWebServicePassword);
+                                if (dtPrice == null) return;
+                                if (dtPrice.Rows.Count > 0)
                                 {
-                                    foreach (DataRow drPrice in DataSet.Rows)
+                                    foreach (DataRow drPrice in dtPrice.Rows)
                                     {
                                         try
                                         {
@@ -575,7 +571,7 @@ namespace GarvaRen
                             tableName = "Total " + intTotalUpdated + " Active Items Received In " + tableName + " out of " + dtTotal.Rows[0][0].ToString();
 
                             DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('GarvaRen','" + tableName + "')");
-                            DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBPassword);
+                            DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBConnectionString);
                         }
                         catch (Exception ex)
                         {
@@ -588,20 +584,20 @@ namespace GarvaRen
                     DB.GetData("delete from " + tableName + " where ISNULL(Updated,0)=1 and convert(Datetime,convert(varchar(20),CreatedDate,101))<dateadd(mm,-6,CONVERT(datetime,'" + DateTime.Now.ToString("MM/dd/yyyy") + "'))");
 
                     if (HLSServiceRef == null) HLSServiceRef = new GarvaRen.HLSWebRef.HLSWebService();
-                    DataTable DataSet = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("select * from " + tableName + " where CONVERT(datetime,convert(varchar(20),last_change_date,101))>=CONVERT(datetime,convert(varchar(20),DATEADD(dd,-7, getdate()),101)) and status ='A'"), HLSWebServiceUsername, HLSWebServicePassword);
-                    if (DataSet == null) return;
-                    if (DataSet.Rows.Count > 0)
+                    DataTable dtPrice = HLSServiceRef.GetDrugData(ClsGeneral.EncodePassword("select * from " + tableName + " where CONVERT(datetime,convert(varchar(20),last_change_date,101))>=CONVERT(datetime,convert(varchar(20),DATEADD(dd,-7, getdate()),101)) and status ='A'"), HLSWebServiceUsername, HLSWebServicePassword);
+                    if (dtPrice == null) return;
+                    if (dtPrice.Rows.Count > 0)
                     {
                         int intTotalUpdated = 0;
                         System.Data.DataTable rec_id = new DataTable();
-                        foreach (DataRow DataRow in DataSet.Rows)
+                        foreach (DataRow drPrice in dtPrice.Rows)
                         {
                             try
                             {
-                                rec_id = DB.GetData("select ndc_productid from rx_drug where ltrim(rtrim(replace(ndc_productid,'-','')))='" + DataRow["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                rec_id = DB.GetData("select ndc_productid from rx_drug where ltrim(rtrim(replace(ndc_productid,'-','')))='" + drPrice["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
                                 if (rec_id == null)
                                 {
-                                    rec_id = DB.GetData("select Recordid from pos_oneclickitem where NDC='" + DataRow["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' or UPC='" + DataRow["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                    rec_id = DB.GetData("select Recordid from pos_oneclickitem where NDC='" + drPrice["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' or UPC='" + drPrice["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
                                     if (rec_id == null)
                                     {
                                         continue;
@@ -610,7 +606,7 @@ namespace GarvaRen
 
                                 if (rec_id.Rows.Count <= 0)
                                 {
-                                    rec_id = DB.GetData("select Recordid from pos_oneclickitem where NDC='" + DataRow["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' or UPC='" + DataRow["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
+                                    rec_id = DB.GetData("select Recordid from pos_oneclickitem where NDC='" + drPrice["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "' or UPC='" + drPrice["NDC"].ToString().Replace("'", "").Replace("-", "").Trim() + "'");
                                     if (rec_id.Rows.Count <= 0)
                                     {
                                         continue;
@@ -619,25 +615,25 @@ namespace GarvaRen
 
                                 DB.GetData("insert into " + tableName + "(NDC,Class,Indicator,Status,Drug,Mfg,DosageForm,Strength,Strenghth_UOM, UOM,GenericStatus,PkgSize,Pkg_Qty,last_change_date,AWP_A,AWP_W,AWP_H,AWP_U,AWP_D,CreatedDate) " +
                                                     "values(" +
-                                                    "'" + DataRow["NDC"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Class"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Indicator"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Status"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Drug"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Mfg"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["DosageForm"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Strength"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Strenghth_UOM"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["UOM"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["GenericStatus"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["PkgSize"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["Pkg_Qty"].ToString().Replace("'", "").Trim() + "'" + ",CONVERT(datetime,'" +
-                                                    DataRow["last_change_date"].ToString().Replace("'", "").Trim() + "'),'" +
-                                                    DataRow["AWP_A"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["AWP_W"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["AWP_H"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["AWP_U"].ToString().Replace("'", "").Trim() + "'" + ",'" +
-                                                    DataRow["AWP_D"].ToString().Replace("'", "").Trim() + "'" + ",getdate())");
+                                                    "'" + drPrice["NDC"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Class"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Indicator"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Status"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Drug"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Mfg"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["DosageForm"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Strength"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Strenghth_UOM"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["UOM"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["GenericStatus"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["PkgSize"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["Pkg_Qty"].ToString().Replace("'", "").Trim() + "'" + ",CONVERT(datetime,'" +
+                                                    drPrice["last_change_date"].ToString().Replace("'", "").Trim() + "'),'" +
+                                                    drPrice["AWP_A"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["AWP_W"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["AWP_H"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["AWP_U"].ToString().Replace("'", "").Trim() + "'" + ",'" +
+                                                    drPrice["AWP_D"].ToString().Replace("'", "").Trim() + "'" + ",getdate())");
 
                                 intTotalUpdated++;
                             }
@@ -648,10 +644,10 @@ namespace GarvaRen
                         {
                             UpdateMedispanAutomatic(tableName);
 
-                            tableName = "Total " + intTotalUpdated + " Active Items Received In " + tableName + " out of " + DataSet.Rows.Count;
+                            tableName = "Total " + intTotalUpdated + " Active Items Received In " + tableName + " out of " + dtPrice.Rows.Count;
 
                             DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('GarvaRen','" + tableName + "')");
-                            DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBPassword);
+                            DB.GetData("insert into MedispanPriceUpdate(ExecutedBy,TotalData,Remark,ExecutedDate) values('" + UpdatedByPharmacy + "','" + intTotalUpdated.ToString() + "','" + tableName + "',GETDATE())", UpdateDBConnectionString);
                         }
                         catch (Exception ex)
                         {

@@ -463,7 +463,7 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                     // The ID comes from the NCPDP field that OnLoad set, not from the NCpDP
                     // argument.
                     localClient.ID = NCPDP;
-                    label4.Text = localClient.ID;
+                    lblClientID.Text = localClient.ID;
                     InstanceContext context = new InstanceContext(this);
                     proxy = new HLSServiceClient(context);
                     string path = proxy.Endpoint.ListenUri.AbsolutePath;
@@ -471,7 +471,7 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                     proxy.Endpoint.Address = new EndpointAddress("net.tcp://" + WCFHOST + ":" + port + path);
 
 
-                    label5.Text = proxy.Endpoint.Address.Uri.ToString();
+                    lblEndpoint.Text = proxy.Endpoint.Address.Uri.ToString();
                     proxy.Open();
                     // The handlers are attached after Open, so the Opened event from this Open is
                     // not seen. Later Closed and Faulted events reach HandleProxy.
@@ -489,25 +489,25 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                     ntBelmeRixService.Text = "Smart Connect (BelmeRix) - " + proxy.State;
                     if (proxy.State == CommunicationState.Opened)
                     {
-                        label1.Text = "Connected";
+                        lblConnectionStatus.Text = "Connected";
                         Errorlog.TextLog("WCF :  Connected");
-                        enablebutton(label1.Text);
+                        enablebutton(lblConnectionStatus.Text);
                         return true;
 
                     }
                     else
                     {
-                        label1.Text = proxy.State.ToString();
+                        lblConnectionStatus.Text = proxy.State.ToString();
                         Errorlog.TextLog("WCF :  " + proxy.State.ToString());
-                        enablebutton(label1.Text);
+                        enablebutton(lblConnectionStatus.Text);
                         return false;
 
                     }
 
                 }
                 ntBelmeRixService.Text = "Smart Connect (BelmeRix) - Disconnected";
-                label1.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
-                enablebutton(label1.Text);
+                lblConnectionStatus.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
+                enablebutton(lblConnectionStatus.Text);
 
                 return false;
             }
@@ -517,9 +517,9 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                 // Clearing the proxy makes the next call build a fresh channel instead of reusing
                 // a broken one.
                 proxy = null;
-                label1.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
+                lblConnectionStatus.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
                 ntBelmeRixService.Text = "Smart Connect (BelmeRix) - Disconnected";
-                enablebutton(label1.Text);
+                enablebutton(lblConnectionStatus.Text);
                 return false;
             }
 

@@ -18,12 +18,12 @@ namespace GarvaRen
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.label1 = new System.Windows.Forms.Label();
-            this.label4 = new System.Windows.Forms.Label();
-            this.label5 = new System.Windows.Forms.Label();
-            this.label9 = new System.Windows.Forms.Label();
-            this.label3 = new System.Windows.Forms.Label();
-            this.label7 = new System.Windows.Forms.Label();
+            this.lblConnectionStatus = new System.Windows.Forms.Label();
+            this.lblClientID = new System.Windows.Forms.Label();
+            this.lblEndpoint = new System.Windows.Forms.Label();
+            this.lblCurrentIP = new System.Windows.Forms.Label();
+            this.lblQuickMar = new System.Windows.Forms.Label();
+            this.lblYardi = new System.Windows.Forms.Label();
             this.lblAutomationParata = new System.Windows.Forms.Label();
             this.lblNexiptel = new System.Windows.Forms.Label();
             this.lblVividParata = new System.Windows.Forms.Label();
@@ -43,48 +43,48 @@ namespace GarvaRen
             this.timer_IVR = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
-            // label1
+            // lblConnectionStatus
             // 
-            this.label1.AutoSize = true;
-            this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Bold);
-            this.label1.Location = new System.Drawing.Point(12, 12);
-            this.label1.Name = "label1";
-            this.label1.Text = "Disconnected";
+            this.lblConnectionStatus.AutoSize = true;
+            this.lblConnectionStatus.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Bold);
+            this.lblConnectionStatus.Location = new System.Drawing.Point(12, 12);
+            this.lblConnectionStatus.Name = "lblConnectionStatus";
+            this.lblConnectionStatus.Text = "Disconnected";
             // 
-            // label4
+            // lblClientID
             // 
-            this.label4.AutoSize = true;
-            this.label4.Location = new System.Drawing.Point(12, 42);
-            this.label4.Name = "label4";
-            this.label4.Text = "NCPDP";
+            this.lblClientID.AutoSize = true;
+            this.lblClientID.Location = new System.Drawing.Point(12, 42);
+            this.lblClientID.Name = "lblClientID";
+            this.lblClientID.Text = "NCPDP";
             // 
-            // label5
+            // lblEndpoint
             // 
-            this.label5.AutoSize = true;
-            this.label5.Location = new System.Drawing.Point(12, 64);
-            this.label5.Name = "label5";
-            this.label5.Text = "Endpoint";
+            this.lblEndpoint.AutoSize = true;
+            this.lblEndpoint.Location = new System.Drawing.Point(12, 64);
+            this.lblEndpoint.Name = "lblEndpoint";
+            this.lblEndpoint.Text = "Endpoint";
             // 
-            // label9
+            // lblCurrentIP
             // 
-            this.label9.AutoSize = true;
-            this.label9.Location = new System.Drawing.Point(12, 86);
-            this.label9.Name = "label9";
-            this.label9.Text = "Current IP :";
+            this.lblCurrentIP.AutoSize = true;
+            this.lblCurrentIP.Location = new System.Drawing.Point(12, 86);
+            this.lblCurrentIP.Name = "lblCurrentIP";
+            this.lblCurrentIP.Text = "Current IP :";
             // 
-            // label3
+            // lblQuickMar
             // 
-            this.label3.AutoSize = true;
-            this.label3.Location = new System.Drawing.Point(12, 116);
-            this.label3.Name = "label3";
-            this.label3.Text = "QuickMar :";
+            this.lblQuickMar.AutoSize = true;
+            this.lblQuickMar.Location = new System.Drawing.Point(12, 116);
+            this.lblQuickMar.Name = "lblQuickMar";
+            this.lblQuickMar.Text = "QuickMar :";
             // 
-            // label7
+            // lblYardi
             // 
-            this.label7.AutoSize = true;
-            this.label7.Location = new System.Drawing.Point(12, 138);
-            this.label7.Name = "label7";
-            this.label7.Text = "Yardi :";
+            this.lblYardi.AutoSize = true;
+            this.lblYardi.Location = new System.Drawing.Point(12, 138);
+            this.lblYardi.Name = "lblYardi";
+            this.lblYardi.Text = "Yardi :";
             // 
             // lblAutomationParata
             // 
@@ -171,12 +171,12 @@ namespace GarvaRen
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(560, 300);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.label4);
-            this.Controls.Add(this.label5);
-            this.Controls.Add(this.label9);
-            this.Controls.Add(this.label3);
-            this.Controls.Add(this.label7);
+            this.Controls.Add(this.lblConnectionStatus);
+            this.Controls.Add(this.lblClientID);
+            this.Controls.Add(this.lblEndpoint);
+            this.Controls.Add(this.lblCurrentIP);
+            this.Controls.Add(this.lblQuickMar);
+            this.Controls.Add(this.lblYardi);
             this.Controls.Add(this.lblAutomationParata);
             this.Controls.Add(this.lblNexiptel);
             this.Controls.Add(this.lblVividParata);
@@ -193,12 +193,12 @@ namespace GarvaRen
 
         #endregion
 
-        private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.Label label3;
-        private System.Windows.Forms.Label label4;
-        private System.Windows.Forms.Label label5;
-        private System.Windows.Forms.Label label7;
-        private System.Windows.Forms.Label label9;
+        private System.Windows.Forms.Label lblConnectionStatus;
+        private System.Windows.Forms.Label lblQuickMar;
+        private System.Windows.Forms.Label lblClientID;
+        private System.Windows.Forms.Label lblEndpoint;
+        private System.Windows.Forms.Label lblYardi;
+        private System.Windows.Forms.Label lblCurrentIP;
         private System.Windows.Forms.Label lblAutomationParata;
         private System.Windows.Forms.Label lblNexiptel;
         private System.Windows.Forms.Label lblVividParata;

@@ -30,16 +30,16 @@ namespace GarvaRen
                 lblNexiptel.Text = NexiptelServiceName + " : IP Not Matched ";
                 return;
             }
-            Thread thLivePMS_For_Server = null;
+            Thread ThreadStartServer = null;
             try
             {
                 lock_Nexiptel = true;
                 if (NexiptelStatus == "" && IsNexiptelLive && NexiptelRecvIP != "" && NexiptelRecvPortNo != 0)
                 {
                     NexiptelStatus = "Starting";
-                    thLivePMS_For_Server = new Thread(StartNexiptelServer);
-                    thLivePMS_For_Server.IsBackground = true;
-                    thLivePMS_For_Server.Start();
+                    ThreadStartServer = new Thread(StartNexiptelServer);
+                    ThreadStartServer.IsBackground = true;
+                    ThreadStartServer.Start();
                 }
                 setintervalForNexiptel();
                 NexiptelStatus = "Listening at " + NexiptelRecvIP + ":" + NexiptelRecvPortNo;
@@ -47,9 +47,9 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (thLivePMS_For_Server != null)
+                if (ThreadStartServer != null)
                 {
-                    thLivePMS_For_Server.Abort();
+                    ThreadStartServer.Abort();
                 }
                 NexiptelStatus = "";
                 lock_Nexiptel = false;
@@ -390,8 +390,8 @@ namespace GarvaRen
                 if (dt.Rows.Count <= 0) return;
                 if (dt.Rows[0]["islive"].ToString().Trim() != "1") return;
                 Cursor.Current = Cursors.WaitCursor;
-                string pids = "";
-                DataTable dt5 = DB.GetData("select rx.RxGroupID RxNumber,dr.Drug_Name DrugName,dr.NDC_ProductID NDC,rx.Written_Date DateWritten,rx.refills RefillAuthorized,rx.Orderedqty QuantityWritten, rx.RxRefillID FillNumber," +
+                string rxSearchIds = "";
+                DataTable dtRx = DB.GetData("select rx.RxGroupID RxNumber,dr.Drug_Name DrugName,dr.NDC_ProductID NDC,rx.Written_Date DateWritten,rx.refills RefillAuthorized,rx.Orderedqty QuantityWritten, rx.RxRefillID FillNumber," +
                         " rx.Fill_Date FillDate,rx.QtyFilled FillQuantity,rx.Days DaysSupply ,case rx.InsurancePlanId when 0 then rx.total " +
                         " else rx.copay end Copay, pt.RecordID PatientID,pt.FName PatientFirstName,pt.Lname PatientLastName,pt.DOB PatientDateofBirth,pt.Phone PatientPhoneNumber, " +
                         " pt.Address + ' ' + pt.AddressLine2 PatientAddressStreet,pt.city PatientAddressCity,m1.code PatientAddressState,pt.Zip PatientAddressZip, " +
@@ -407,13 +407,13 @@ namespace GarvaRen
                         " where rx.Recordid in ( " +
                         " select ac.RecordID from RX_Process ac left join rx_patient pt on pt.RecordID=ac.PatientID  where isnull(pt.NimbleRx,0)=1 and isnull(ac.nimblerx,0)!=1 and ac.RxStatus in (1,3,5,8,9,10,13,6) and ISNULL(ac.status, 0) = 1 " +
                         " and CONVERT(datetime,convert(varchar(20),Fill_Date,101)) between convert(datetime,'" + DateTime.Now.AddDays(-200).ToString("MM/dd/yyyy") + "') and convert(datetime,'" + DateTime.Now.AddDays(+1).ToString("MM/dd/yyyy") + "')) order by rx.Fill_Date desc");
-                if (dt5.Rows.Count > 0)
+                if (dtRx.Rows.Count > 0)
                 {
                     string delimiter = ",";
                     // Build header string
                     List<string> tableText = new List<string>();
                     int i = 0;
-                    foreach (var headerColumn in dt5.Columns)
+                    foreach (var headerColumn in dtRx.Columns)
                     {
 #pragma warning disable CA1508 // Avoid dead conditional code
                         DataColumn dc = (DataColumn)headerColumn;
@@ -421,7 +421,7 @@ namespace GarvaRen
                         try
                         {
                             i++;
-                            if (i == dt5.Columns.Count)
+                            if (i == dtRx.Columns.Count)
                                 tableText.Add("\"" + dc + "\"" + "\r");
                             else
                                 tableText.Add("\"" + dc + "\"" + delimiter);
@@ -431,14 +431,14 @@ namespace GarvaRen
                     // Build rows
                     i = 0;
                     int r = 0;
-                    foreach (DataRow dr in dt5.Rows)
+                    foreach (DataRow dr in dtRx.Rows)
                     {
                         try
                         {
 
                             i = 0;
                             r++;
-                            foreach (var rowColumn in dt5.Columns)
+                            foreach (var rowColumn in dtRx.Columns)
                             {
 #pragma warning disable CA1508 // Avoid dead conditional code
                                 DataColumn dc = (DataColumn)rowColumn;
@@ -446,7 +446,7 @@ namespace GarvaRen
                                 try
                                 {
                                     i++;
-                                    if (i == dt5.Columns.Count)
+                                    if (i == dtRx.Columns.Count)
                                         tableText.Add("\"" + dr[dc].ToString() + "\"" + "\r");
                                     else
                                         tableText.Add("\"" + dr[dc].ToString() + "\"" + delimiter);
@@ -455,10 +455,10 @@ namespace GarvaRen
                                 {
                                 }
                             }
-                            if (pids.Trim() == "")
-                                pids = dr["RxNumber"].ToString().Trim() + dr["FillNumber"].ToString().Trim();
+                            if (rxSearchIds.Trim() == "")
+                                rxSearchIds = dr["RxNumber"].ToString().Trim() + dr["FillNumber"].ToString().Trim();
                             else
-                                pids = pids + "," + dr["RxNumber"].ToString().Trim() + dr["FillNumber"].ToString().Trim();
+                                rxSearchIds = rxSearchIds + "," + dr["RxNumber"].ToString().Trim() + dr["FillNumber"].ToString().Trim();
                         }
                         catch
                         {
@@ -471,7 +471,7 @@ namespace GarvaRen
                         sbBuildString.Append(text);
                     }
 
-                    string sep = sbBuildString.ToString();
+                    string csv = sbBuildString.ToString();
                     string folderPath = "C:\\BelmeRix\\NimbleRx";
                     if (!Directory.Exists(folderPath))
                         Directory.CreateDirectory(folderPath);
@@ -484,10 +484,10 @@ namespace GarvaRen
                         }
                         catch { }
                     }
-                    if (sep.Trim() != "")
+                    if (csv.Trim() != "")
                     {
                         string fileName = GlobalData.GlobalVariables.PharmacyName.Trim().Replace(" ","_") + "_" + GlobalData.GlobalVariables.CurrentDate.ToString("MMddyyyy") + "_" + GlobalData.GlobalVariables.CurrentDate.ToString("hhmmss") + ".csv";
-                        File.WriteAllText(folderPath + "\\" + fileName, sep);
+                        File.WriteAllText(folderPath + "\\" + fileName, csv);
                         bool IsUploadNimbleRxFileToSftpServer = UploadNimbleRxFileToSftpServer(folderPath, fileName);
                         if (IsUploadNimbleRxFileToSftpServer)
                         {
@@ -495,13 +495,13 @@ namespace GarvaRen
 
                             try
                             {
-                                foreach (string p_id in pids.Split(','))
+                                foreach (string rxSearchId in rxSearchIds.Split(','))
                                 {
                                     try
                                     {
-                                        if (p_id.Trim() == "")
+                                        if (rxSearchId.Trim() == "")
                                             continue;
-                                        DB.GetData("update RX_Process set NimbleRx=1 where RxSearchID='" + (p_id.Trim()) + "'");
+                                        DB.GetData("update RX_Process set NimbleRx=1 where RxSearchID='" + (rxSearchId.Trim()) + "'");
                                     }
                                     catch { }
                                 }
@@ -550,23 +550,23 @@ namespace GarvaRen
                 {
                     return false;
                 }
-                string h = ClsConfig.ConfigList["WinSCPExePath".ToUpper()].ToString();
-                if (!Directory.Exists(h))
+                string winscpFolder = ClsConfig.ConfigList["WinSCPExePath".ToUpper()].ToString();
+                if (!Directory.Exists(winscpFolder))
                 {
-                    Errorlog.WriteError("GarvaRen", "UploadNimbleRxFileToSftpServer", "WinSCP does not exist at " + h + "\r\nPlease download at http://winscp.net/eng/download.php.");
+                    Errorlog.WriteError("GarvaRen", "UploadNimbleRxFileToSftpServer", "WinSCP does not exist at " + winscpFolder + "\r\nPlease download at http://winscp.net/eng/download.php.");
                     return false;
                 }
-                if (!Directory.Exists(h))
+                if (!Directory.Exists(winscpFolder))
                 {
-                    h = "C:\\BelmeRix\\winscp554";
+                    winscpFolder = "C:\\BelmeRix\\winscp554";
                 }
-                if (!Directory.Exists(h))
+                if (!Directory.Exists(winscpFolder))
                 {
                     return false;
                 }
 
                 Process p = new Process();
-                p.StartInfo.FileName = h + "\\" + "winscp.com";
+                p.StartInfo.FileName = winscpFolder + "\\" + "winscp.com";
                 p.StartInfo.Arguments = "/log=" + FileName;
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.RedirectStandardInput = true;

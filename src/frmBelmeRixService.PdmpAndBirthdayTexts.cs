@@ -84,7 +84,7 @@ namespace GarvaRen
 
                 // This object is used only to send the notification emails. The report itself is
                 // built by PMBProcess further down.
-                var objpmp = new HLS.PMP.ClsGeneral(ClsGeneral.DecodePassword(ClsConfig.ConfigList["DBConfig".ToUpper()].ToString()));
+                var pmpMail = new HLS.PMP.ClsGeneral(ClsGeneral.DecodePassword(ClsConfig.ConfigList["DBConfig".ToUpper()].ToString()));
 
                 // Style 112 gives yyyyMMdd. Every check below reads only the first row of
                 // RX_PhrmRxProsessing.
@@ -99,7 +99,7 @@ namespace GarvaRen
                     try
                     {
                         string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP URL saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                        pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                     }
                     catch { }
                     DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP URL saved in BelmeRix Rx Setting')");
@@ -130,7 +130,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP FTP/SFTP User Name saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP FTP/SFTP User Name saved in BelmeRix Rx Setting')");
@@ -143,7 +143,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP FTP/SFTP Password saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP FTP/SFTP Password saved in BelmeRix Rx Setting')");
@@ -156,7 +156,7 @@ namespace GarvaRen
                         try
                     {
                         string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/>Since Invalid PDMP Upload Directory saved in BelmeRix Rx Setting's<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                        objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                        pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                     }
                     catch { }
                     DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed.Since Invalid PDMP Upload Directory saved in BelmeRix Rx Setting')");
@@ -169,22 +169,22 @@ namespace GarvaRen
                 #region Copy Report to Local
                 // This is the local working folder. After the clean-up below it holds only the
                 // report this run generates.
-                var FileName = "C:\\PDMP\\";
+                var PdmpFolder = "C:\\PDMP\\";
 
                 try
                 {
                     try
                     {
-                        if (!Directory.Exists(FileName))
+                        if (!Directory.Exists(PdmpFolder))
                         {
-                            Directory.CreateDirectory(FileName);
+                            Directory.CreateDirectory(PdmpFolder);
                         }
                     }
                     catch { }
 
                     // If the folder could not be created, the report is written to the root of C:
                     // instead, and the archive and clean-up below leave the root's files alone.
-                    if (!Directory.Exists(FileName)) FileName = "C:\\";
+                    if (!Directory.Exists(PdmpFolder)) PdmpFolder = "C:\\";
 
                     try
                     {
@@ -199,7 +199,7 @@ namespace GarvaRen
                     // every file still in the working folder is copied in with overwrite. The
                     // result is that the archive always holds the last report sent, never older
                     // ones.
-                    if (FileName != "C:\\" && Directory.Exists(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP"))
+                    if (PdmpFolder != "C:\\" && Directory.Exists(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP"))
                     {
                         System.IO.DirectoryInfo barSaveTxt = new DirectoryInfo(GlobalData.GlobalVariables.BarcodededRxPath + "\\PDMP");
                         foreach (System.IO.FileInfo file in barSaveTxt.GetFiles())
@@ -210,7 +210,7 @@ namespace GarvaRen
                             }
                             catch { }
                         }
-                        foreach (string FilePath in Directory.GetFiles(FileName))
+                        foreach (string FilePath in Directory.GetFiles(PdmpFolder))
                         {
                             try
                             {
@@ -223,9 +223,9 @@ namespace GarvaRen
                     // The working folder is emptied only after the copy, so the previous report is
                     // archived before it is removed. Files that are locked are left in place
                     // because the delete errors are ignored.
-                    DirectoryInfo fileinfo = new DirectoryInfo(FileName);
+                    DirectoryInfo fileinfo = new DirectoryInfo(PdmpFolder);
 
-                    if (FileName != "C:\\")
+                    if (PdmpFolder != "C:\\")
                     foreach (System.IO.FileInfo file in fileinfo.GetFiles())
                     {
                         try
@@ -272,15 +272,15 @@ namespace GarvaRen
                     }
                 }
 
-                var objpmb = new HLS.PMP.PMBProcess(ClsGeneral.DecodePassword(ClsConfig.ConfigList["DBConfig".ToUpper()].ToString()));
+                var pmpReport = new HLS.PMP.PMBProcess(ClsGeneral.DecodePassword(ClsConfig.ConfigList["DBConfig".ToUpper()].ToString()));
 
                 // The server date in yyyyMMdd format seeds the file name. It is passed by ref, and
-                // the name GenerateRequest leaves in it is the one uploaded from FileName.
+                // the name GenerateRequest leaves in it is the one uploaded from PdmpFolder.
                 var sFileName = DB.GetData("Select convert(varchar,getdate(),112)").Rows[0][0].ToString();
 
                 // The date arguments are always yesterday and today, even in missing mode. The
                 // 90-day window applies only to the record selection above.
-                objpmb.GenerateRequest(PMPVER, RecordIDStr, GlobalData.GlobalVariables.CurrentDate.AddDays(-1), GlobalData.GlobalVariables.CurrentDate, true, FileName, ref sFileName);
+                pmpReport.GenerateRequest(PMPVER, RecordIDStr, GlobalData.GlobalVariables.CurrentDate.AddDays(-1), GlobalData.GlobalVariables.CurrentDate, true, PdmpFolder, ref sFileName);
 
                 #endregion
 
@@ -292,7 +292,7 @@ namespace GarvaRen
                 {
                     // Success writes an activity-log entry and emails the pharmacy the file name
                     // and date range. Failure emails a generic failure notice and logs it.
-                    if (Upload_FTP_PdmpReport(FileName + sFileName, sFileName, dtPhrm))
+                    if (Upload_FTP_PdmpReport(PdmpFolder + sFileName, sFileName, dtPhrm))
                     {
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','PDMP Report Uploaded Successfully')");
 
@@ -303,7 +303,7 @@ namespace GarvaRen
 
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Uploaded Successfully.<br/><br/>PDMP File '" + sFileName + "<br/>Sent Date : " + dtRxSetting.Rows[0]["CurrentDate"].ToString() + "<br/>From Date : " + GlobalData.GlobalVariables.CurrentDate.AddDays(-1).ToString("MM/dd/yyyy") + "<br/>To Date : " + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
 
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example",
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example",
                             dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
 
                         }
@@ -318,7 +318,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed')");
@@ -331,7 +331,7 @@ namespace GarvaRen
 
                     // Only the full local path is passed. winscp "put" keeps the local file name
                     // on the server.
-                    if (UploadSFTPPdmpReport(FileName + sFileName, dtPhrm))
+                    if (UploadSFTPPdmpReport(PdmpFolder + sFileName, dtPhrm))
                     {
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','PDMP Report Uploaded Successfully')");
 
@@ -340,7 +340,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Uploaded Successfully.<br/><br/>PDMP File '" + sFileName + "<br/>Sent Date : " + dtRxSetting.Rows[0]["CurrentDate"].ToString() + "<br/>From Date : " + GlobalData.GlobalVariables.CurrentDate.AddDays(-1).ToString("MM/dd/yyyy") + "<br/>To Date : " + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example",
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Sent", "support@vendor-support.example",
                             dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
@@ -354,7 +354,7 @@ namespace GarvaRen
                         try
                         {
                             string strmsg = @"Hi,<br/><br/><br/>Automatic PDMP Report Upload Failed.<br/><br/>Date :" + GlobalData.GlobalVariables.CurrentDate.ToString("MM/dd/yyyy") + "<br/><br/><br/>Regards<br/>" + GlobalData.GlobalVariables.PharmacyName;
-                            objpmp.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
+                            pmpMail.SendMail(dtPhrm.Rows[0]["PMPEmail"].ToString(), dtRxSetting.Rows[0]["EmailFrom"].ToString().Trim(), "PDMP Report Upload Failed", "support@vendor-support.example", dtRxSetting.Rows[0]["CCTo"].ToString().Trim(), strmsg, true, ClsGeneral.DecodePassword(dtRxSetting.Rows[0]["EmailPassword"].ToString().Trim()), dtRxSetting.Rows[0]["SMTPServer"].ToString().Trim(), dtRxSetting.Rows[0]["SMTPPort"].ToString().Trim(), "true");
                         }
                         catch { }
                         DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + GlobalData.GlobalVariables.AutoRefillLog + "','Automatic PDMP Report Upload Failed')");

@@ -125,7 +125,7 @@ namespace GarvaRen
 
         private void timer_Yardi_Tick(object sender, EventArgs e)
         {
-            label7.Text = "Yardi : " + YardiStatus;
+            lblYardi.Text = "Yardi : " + YardiStatus;
             StartListener(ref lock_Yardi, ref YardiStatus, IsYardiLive && YardiRecvIP != "" && YardiPortNo != 0, StartYardiServer, "Yardi");
         }
 
@@ -307,8 +307,8 @@ namespace GarvaRen
             }
             proxy = null;
             ntBelmeRixService.Text = "Smart Connect (BelmeRix) - Disconnected";
-            label1.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
-            enablebutton(label1.Text);
+            lblConnectionStatus.Text = "Disconnected"; Errorlog.TextLog("WCF :  Disconnected");
+            enablebutton(lblConnectionStatus.Text);
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace GarvaRen
 {
     public partial class frmBelmeRixService : Form, ServiceReference1.IHLSServiceCallback
     {
-        #region "Exception Proceesing"
+        #region "Patient texts"
 
         private void sentWillCallMessage()
         {

@@ -137,7 +137,7 @@ namespace GarvaRen
                 string MsgVersion = "";
                 string PatientLastName = "";
                 string imagefilename = "";
-                string Version = "";
+                string Status = "";
                 string AckCode = "AA";
 
                 try
@@ -156,8 +156,8 @@ namespace GarvaRen
                             PatientLastName = CMDS[4].ToString().Replace("'", "''"); ;
                             MsgType = "ZUI";
                             Action = CMDS[3].ToString().Replace("'", "''"); ;
-                            Version = CMDS[7].ToString().Replace("'", "''"); ;
-                            if (Version.ToLower() == "done")
+                            Status = CMDS[7].ToString().Replace("'", "''"); ;
+                            if (Status.ToLower() == "done")
                             {
                                 //VERIFY RX ALSO
                                 DB.GetData("Update RX_Process set VerifiedDate='" + GlobalData.GlobalVariables.CurrentDate + "', VerifiedBy='1', IsVerified=1, ProductVerifiedDate='" + GlobalData.GlobalVariables.CurrentDate + "',ProductVerifiedByRPH='1', ProductVerifiedBy='1', IsProductVerify=1, ProductRemarks='Product Verified From VividQ' where RecordID='" + RxID + "'");
@@ -246,7 +246,7 @@ namespace GarvaRen
                 ackmessage = "MSA|" + AckCode + "|" + GlobalData.GlobalVariables.CurrentDate.ToString("yyyyMMddHHmmss") + "||";
                 ackmessage = (char)MLLP_START_CHARACTER + ackHeader + (char)MLLP_LAST_END_CHARACTER + ackmessage + (char)MLLP_LAST_END_CHARACTER + (char)28;
 
-                string logStr3 = "insert into Rx_VividReceivedMsg(VividImageFileName,NDC,Patient,RxNo,RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + imagefilename + "','" + NDC + "','" + PatientLastName + "','" + RxID + "','" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + Action.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";
+                string logStr3 = "insert into Rx_VividReceivedMsg(VividImageFileName,NDC,Patient,RxNo,RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + imagefilename + "','" + NDC + "','" + PatientLastName + "','" + RxID + "','" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + Action.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + Status.Replace("'", "''").Trim() + "')";
                 DB.ExecuteQuery(logStr3);
 
             }
@@ -451,10 +451,10 @@ namespace GarvaRen
 
             try
             {
-                string MsgType = "";
-                string RequestType = "";
+                string MessageID = "";
+                string MessageType = "";
 
-                string Version = "";
+                string Status = "";
                 string MsgVersion = "";
                 string RxID = "0";
 
@@ -471,16 +471,16 @@ namespace GarvaRen
                         string Nodename = xn.Name.ToUpper().Trim();
                         if (Nodename == "Message_ID".ToUpper())
                         {
-                            MsgType = xn.InnerText.Trim();
+                            MessageID = xn.InnerText.Trim();
                         }
                         else if (Nodename == "Message_Type".ToUpper())
                         {
-                            RequestType = xn.InnerText.Trim();
+                            MessageType = xn.InnerText.Trim();
 
                         }
                         else if (Nodename == "Status".ToUpper())
                         {
-                            Version = xn.InnerText.Trim();
+                            Status = xn.InnerText.Trim();
                         }
 
 
@@ -493,9 +493,9 @@ namespace GarvaRen
 
 
                 ackmessage = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><XML xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Message_Header><Message_ID>"
-                    + MsgType
+                    + MessageID
                     + "</Message_ID><Message_Type>ACK</Message_Type></Message_Header><Ack_For_Message_ID /><Status>Accept</Status></XML>";
-                string logStr3 = "insert into Rx_ScriptProReceivedMsg(RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + MsgType.Replace("'", "''").Trim() + "','" + RequestType.Replace("'", "''").Trim() + "','" + Version.Replace("'", "''").Trim() + "')";
+                string logStr3 = "insert into Rx_ScriptProReceivedMsg(RxID,ReceivedMsg,AckMessage,CreatedDate,Version,Msg_ID,MsgType,RequestType) values('" + RxID + "','" + msg.Replace("'", "''").Trim() + "','" + ackmessage.Replace("'", "''").Trim() + "',getdate(),'" + MsgVersion.Replace("'", "''").Trim() + "','" + MessageID.Replace("'", "''").Trim() + "','" + MessageType.Replace("'", "''").Trim() + "','" + Status.Replace("'", "''").Trim() + "')";
                 DB.ExecuteQuery(logStr3);
 
             }

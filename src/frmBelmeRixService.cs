@@ -44,7 +44,7 @@ namespace GarvaRen
                     string Recv = ReadMessage((TcpClient)(YardiClientSocket), bytesToRead, bytesRead, IsWholeHL7);
                     chk = Recv ?? "";
 
-                    BeginInvoke((MethodInvoker)delegate { label7.Text = "Yardi : " + chk; });
+                    BeginInvoke((MethodInvoker)delegate { lblYardi.Text = "Yardi : " + chk; });
 
                     if (chk.Replace("\0", "") != "")
                     {
@@ -74,7 +74,7 @@ namespace GarvaRen
             }
         }
 
-        private void getQuickMarMessage(object QulickMarClientSocket)
+        private void getQuickMarMessage(object QuickMarClientSocket)
         {
             string chk = null;
             object lockThis = new object();
@@ -83,15 +83,15 @@ namespace GarvaRen
                 NetworkStream nwStreamQuickmar = null;
                 try
                 {
-                    nwStreamQuickmar = ((TcpClient)(QulickMarClientSocket)).GetStream();
+                    nwStreamQuickmar = ((TcpClient)(QuickMarClientSocket)).GetStream();
                     int bytesRead = 0;
                     byte[] bytesToRead = new byte[10025];
-                    bytesRead = ((TcpClient)(QulickMarClientSocket)).ReceiveBufferSize;
+                    bytesRead = ((TcpClient)(QuickMarClientSocket)).ReceiveBufferSize;
                     if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
-                    string Recv = ReadMessage((TcpClient)(QulickMarClientSocket), bytesToRead, bytesRead, IsWholeHL7);
+                    string Recv = ReadMessage((TcpClient)(QuickMarClientSocket), bytesToRead, bytesRead, IsWholeHL7);
                     chk = Recv ?? "";
 
-                    BeginInvoke((MethodInvoker)delegate { label3.Text = "QuickMar : " + chk; });
+                    BeginInvoke((MethodInvoker)delegate { lblQuickMar.Text = "QuickMar : " + chk; });
 
                     if (chk.Replace("\0", "") != "")
                     {
@@ -116,7 +116,7 @@ namespace GarvaRen
                 }
                 finally
                 {
-                    ((TcpClient)(QulickMarClientSocket)).Close();
+                    ((TcpClient)(QuickMarClientSocket)).Close();
                 }
             }
         }
@@ -184,7 +184,7 @@ namespace GarvaRen
             string hostName = Dns.GetHostName(); // Retrive the Name of HOST
             localIP = Dns.GetHostByName(hostName).AddressList[0].ToString();
 
-            label9.Text = "Current IP : " + localIP;
+            lblCurrentIP.Text = "Current IP : " + localIP;
 
             return localIP;
         }
@@ -211,7 +211,7 @@ namespace GarvaRen
                 tcpServ.Start();
 
                 YardiStatus = "Listening at " + YardiRecvIP + ":" + YardiPortNo;
-                BeginInvoke((MethodInvoker)delegate { label7.Text = "Yardi : " + YardiStatus; });
+                BeginInvoke((MethodInvoker)delegate { lblYardi.Text = "Yardi : " + YardiStatus; });
 
                 while (true)
                 {
@@ -448,7 +448,7 @@ namespace GarvaRen
 
         private void timer1_quickmar_Tick(object sender, EventArgs e)
         {
-            label3.Text = "QuickMar : " + QuickMarStatus ;
+            lblQuickMar.Text = "QuickMar : " + QuickMarStatus ;
 
             if (lock_QuickMar) return;
             if (QuickMarStatus != "") return;

@@ -36,13 +36,13 @@ namespace GarvaRen.Tests
         {
             using (frmBelmeRixService form = Forms.Start())
             {
-                Assert.Equal("Connected", Forms.Text(form, "label1"));
+                Assert.Equal("Connected", Forms.Text(form, "lblConnectionStatus"));
                 Assert.Equal("Smart Connect (BelmeRix) - Opened", TrayText(form));
                 Assert.False(Enabled(form, "btnConnect"));
                 Assert.True(Enabled(form, "btnDisconnect"));
 
                 Click(form, "btnDisconnect");
-                Assert.Equal("Disconnected", Forms.Text(form, "label1"));
+                Assert.Equal("Disconnected", Forms.Text(form, "lblConnectionStatus"));
                 Assert.Equal("Smart Connect (BelmeRix) - Disconnected", TrayText(form));
                 Assert.True(Enabled(form, "btnConnect"));
                 Assert.False(Enabled(form, "btnDisconnect"));
@@ -57,11 +57,11 @@ namespace GarvaRen.Tests
                 {
                     DB.GetData("update RX_EmailSetting set WCFHost='127.0.0.1'");
                 }
-                Assert.Equal("Disconnected", Forms.Text(form, "label1"));
+                Assert.Equal("Disconnected", Forms.Text(form, "lblConnectionStatus"));
                 Assert.True(Enabled(form, "btnConnect"));
 
                 Click(form, "btnConnect");
-                Assert.Equal("Connected", Forms.Text(form, "label1"));
+                Assert.Equal("Connected", Forms.Text(form, "lblConnectionStatus"));
                 Assert.Equal("Smart Connect (BelmeRix) - Opened", TrayText(form));
                 Assert.False(Enabled(form, "btnConnect"));
             }

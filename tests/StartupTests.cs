@@ -33,8 +33,8 @@ namespace GarvaRen.Tests
                 Assert.Equal("4512345", GlobalVariables.PharmacyNCPDP);
                 Assert.Equal("100 Main Street , Austin , TX-78701", GlobalVariables.PharmacyAddress);
                 Assert.Equal("Ph #  (512) 555-0100   Fax #  (512) 555-0101", GlobalVariables.PharmacyPhone);
-                Assert.Equal("4512345", Forms.Text(form, "label4"));
-                Assert.Equal("net.tcp://127.0.0.1:8523/HLSService", Forms.Text(form, "label5"));
+                Assert.Equal("4512345", Forms.Text(form, "lblClientID"));
+                Assert.Equal("net.tcp://127.0.0.1:8523/HLSService", Forms.Text(form, "lblEndpoint"));
                 Assert.Equal(8531, Forms.Field(form, "ElderMarkRecvPortNo"));
                 Assert.Equal(true, Forms.Field(form, "IsEldermarkLive"));
                 Assert.Equal(8532, Forms.Field(form, "YardiPortNo"));
@@ -54,7 +54,7 @@ namespace GarvaRen.Tests
                 using (frmBelmeRixService form = Forms.Start())
                 {
                     Assert.Equal(0, Forms.Field(form, "IVRPortAddress"));
-                    Assert.Equal("7654321", Forms.Text(form, "label4"));
+                    Assert.Equal("7654321", Forms.Text(form, "lblClientID"));
                     Assert.Equal("OAK PHARMACY", GlobalVariables.PharmacyName);
                     Assert.StartsWith("Ph #  (512) 555-0199", GlobalVariables.PharmacyPhone);
                 }
