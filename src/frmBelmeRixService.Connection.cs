@@ -81,8 +81,8 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                 }
                 catch (Exception ex)
                 {
-                    WCFHOST = ConfigurationSettings.AppSettings["IP"].ToString().ToString();
-                    WCFPort = ConfigurationSettings.AppSettings["PORT"].ToString().ToString();
+                    WCFHOST = ConfigurationSettings.AppSettings["IP"].ToString();
+                    WCFPort = ConfigurationSettings.AppSettings["PORT"].ToString();
                     // When the config fallback is used, the timer falls back to 20 minutes.
                     AutoUpdateTimmerInMin = "20";
                     Errorlog.WriteError("BelmeRixWCFService", "OnLoad", ex.Message, ex);
@@ -325,7 +325,7 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
         }
         else
         {
-            return Field.ToString().Trim();
+            return Field.Trim();
         }
     }
     #region "BelmeRix"
@@ -433,8 +433,8 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
                             }
                             catch (Exception ex)
                             {
-                                WCFHOST = ConfigurationSettings.AppSettings["IP"].ToString().ToString();
-                                WCFPort = ConfigurationSettings.AppSettings["PORT"].ToString().ToString();
+                                WCFHOST = ConfigurationSettings.AppSettings["IP"].ToString();
+                                WCFPort = ConfigurationSettings.AppSettings["PORT"].ToString();
                                 AutoUpdateTimmerInMin = "20";
                             }
 

@@ -372,7 +372,7 @@ namespace GarvaRen
             try
             {
                 GarvaRen.SureScriptWebRef.SurescriptsWebService service = new GarvaRen.SureScriptWebRef.SurescriptsWebService();                
-                string res = service.PostjsonRequest(Url, jsonString);
+                service.PostjsonRequest(Url, jsonString);
             }
             catch (Exception ex)
             {

@@ -433,7 +433,6 @@ namespace GarvaRen
                         continue;
                     }
                 }
-                int exitCode = p.ExitCode;
 
 
                 // A non-zero exit code means a script command failed. The captured console output
@@ -487,7 +486,7 @@ namespace GarvaRen
                 // KeepAlive false closes the control connection after this single upload.
                 reqFTP.KeepAlive = false;
 
-                StreamReader sourceStream = new StreamReader(FullFileName.ToString());
+                StreamReader sourceStream = new StreamReader(FullFileName);
 
 
                 // The file is read as text and re-encoded as UTF-8, so the bytes sent are the

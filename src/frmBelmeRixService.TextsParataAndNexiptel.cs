@@ -387,7 +387,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (!ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()))
+                if (!ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()))
                 {
                     Errorlog.WriteError("AutomationService", "StartAutomationServer", ex.Message, ex);
                 }
@@ -422,8 +422,7 @@ namespace GarvaRen
                     byte[] RecBuffer = new byte[10025];
                     BuffSize = ((System.Net.Sockets.TcpClient)AutomationClientSocket).ReceiveBufferSize;
                     if (BuffSize <= 0 || BuffSize > RecBuffer.Length) BuffSize = RecBuffer.Length;
-                    string RecData = ReadMessage((System.Net.Sockets.TcpClient)AutomationClientSocket, RecBuffer, BuffSize, IsWholeXml);
-                    RecMessage = RecData;
+                    RecMessage = ReadMessage((System.Net.Sockets.TcpClient)AutomationClientSocket, RecBuffer, BuffSize, IsWholeXml);
                     if (RecMessage == null) { RecMessage = ""; }
                     if (RecMessage.Replace("\0", "") != "")
                     {
@@ -619,7 +618,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (!ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()))
+                if (!ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()))
                 {
                     Errorlog.WriteError("NexiptelService", "StartNexiptelServer", ex.Message, ex);
                 }
@@ -653,8 +652,7 @@ namespace GarvaRen
                     int BuffSize = 0;
                     BuffSize = ((System.Net.Sockets.TcpClient)NexiptelClientSocket).ReceiveBufferSize;
                     byte[] RecBuffer = new byte[((System.Net.Sockets.TcpClient)NexiptelClientSocket).ReceiveBufferSize];
-                    string RecData = ReadMessage((System.Net.Sockets.TcpClient)NexiptelClientSocket, RecBuffer, BuffSize, IsWholeJson);
-                    RecMessage = RecData;
+                    RecMessage = ReadMessage((System.Net.Sockets.TcpClient)NexiptelClientSocket, RecBuffer, BuffSize, IsWholeJson);
                     if (RecMessage == null) { RecMessage = ""; }
                     if (RecMessage.Replace("\0", "") != "")
                     {

@@ -142,7 +142,7 @@ namespace GarvaRen
 
                 try
                 {
-                    msg = msg.Replace("\r".ToString(), "<CR>").Replace("\r", "<CR>").Replace("\0x0D", "<CR>").Replace("ZUI|", "ZUI|");
+                    msg = msg.Replace("\r", "<CR>").Replace("\0x0D", "<CR>");
 
                     string[] MSH = msg.Split(new string[] { "ZUI" }, StringSplitOptions.None);
                     if (MSH.Length > 1)
@@ -150,13 +150,13 @@ namespace GarvaRen
                         string[] CMDS = MSH[1].Split('|');
                         if (CMDS.Length > 7)
                         {
-                            NDC = CMDS[1].ToString().Replace("'", "''");
-                            Drugname = CMDS[2].ToString().Replace("'", "''");
-                            RxID = CMDS[3].ToString().Replace("'", "''");
-                            PatientLastName = CMDS[4].ToString().Replace("'", "''"); ;
+                            NDC = CMDS[1].Replace("'", "''");
+                            Drugname = CMDS[2].Replace("'", "''");
+                            RxID = CMDS[3].Replace("'", "''");
+                            PatientLastName = CMDS[4].Replace("'", "''");
                             MsgType = "ZUI";
-                            Action = CMDS[3].ToString().Replace("'", "''"); ;
-                            Status = CMDS[7].ToString().Replace("'", "''"); ;
+                            Action = CMDS[3].Replace("'", "''");
+                            Status = CMDS[7].Replace("'", "''");
                             if (Status.ToLower() == "done")
                             {
                                 //VERIFY RX ALSO
@@ -165,7 +165,7 @@ namespace GarvaRen
                                 DB.GetData("Insert into ttransactions (rphid,TransID,RefID,[Desc],CreatedDate,CreatedBy) values('1',46,'" + RxID + "','RX Auto RPH Verified by VIVID',getdate(),'1')");
                             }
                            
-                            string ImgData = CMDS.Length > 8 ? CMDS[8].ToString().Replace("'", "''") : "";
+                            string ImgData = CMDS.Length > 8 ? CMDS[8].Replace("'", "''") : "";
                             if (ImgData != "")
                             {
                                 string imagefilenameFORRX = "";
@@ -286,7 +286,7 @@ namespace GarvaRen
 
                 callback = new System.Drawing.Image.GetThumbnailImageAbort(() => { return false; });
 
-                using (thumbImage = image.GetThumbnailImage(Convert.ToInt32(resizedW), Convert.ToInt32(resizedH),
+                using (thumbImage = image.GetThumbnailImage(resizedW, resizedH,
                                     callback, IntPtr.Zero))
                 {
                     thumbImage.Save(destinationfile);
@@ -354,7 +354,7 @@ namespace GarvaRen
 
         private void setintervalForScriptPro()
         {
-            timer_ScriptPro_Parata.Enabled = (bool)IsScriptProLive;
+            timer_ScriptPro_Parata.Enabled = IsScriptProLive;
         }
 
         void StartScriptProServer()
@@ -386,7 +386,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (!ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()))
+                if (!ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()))
                 {
                     Class.Errorlog.WriteError("ScriptProService", "StartScriptProServer", ex.Message, ex);
                 }
@@ -419,8 +419,7 @@ namespace GarvaRen
                     byte[] buffer = new byte[10025];
                     ScriptProbufferSize = ((TcpClient)ScriptProClientSocket).ReceiveBufferSize;
                     if (ScriptProbufferSize <= 0 || ScriptProbufferSize > buffer.Length) ScriptProbufferSize = buffer.Length;
-                    string clientData = ReadMessage((TcpClient)ScriptProClientSocket, buffer, ScriptProbufferSize, IsWholeXml);
-                    data = clientData ?? "";
+                    data = ReadMessage((TcpClient)ScriptProClientSocket, buffer, ScriptProbufferSize, IsWholeXml) ?? "";
                     if (data.Replace("\0", "") != "")
                     {
                         string ackmsg = "";

@@ -41,8 +41,7 @@ namespace GarvaRen
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(YardiClientSocket)).ReceiveBufferSize;
                     if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
-                    string Recv = ReadMessage((TcpClient)(YardiClientSocket), bytesToRead, bytesRead, IsWholeHL7);
-                    chk = Recv ?? "";
+                    chk = ReadMessage((TcpClient)(YardiClientSocket), bytesToRead, bytesRead, IsWholeHL7) ?? "";
 
                     BeginInvoke((MethodInvoker)delegate { lblYardi.Text = "Yardi : " + chk; });
 
@@ -88,8 +87,7 @@ namespace GarvaRen
                     byte[] bytesToRead = new byte[10025];
                     bytesRead = ((TcpClient)(QuickMarClientSocket)).ReceiveBufferSize;
                     if (bytesRead <= 0 || bytesRead > bytesToRead.Length) bytesRead = bytesToRead.Length;
-                    string Recv = ReadMessage((TcpClient)(QuickMarClientSocket), bytesToRead, bytesRead, IsWholeHL7);
-                    chk = Recv ?? "";
+                    chk = ReadMessage((TcpClient)(QuickMarClientSocket), bytesToRead, bytesRead, IsWholeHL7) ?? "";
 
                     BeginInvoke((MethodInvoker)delegate { lblQuickMar.Text = "QuickMar : " + chk; });
 
@@ -153,7 +151,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
+                if (ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
                 {
                     Errorlog.WriteError("ElderMarkService", "StartServer", ex.Message, ex);
                 }            
@@ -223,7 +221,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
+                if (ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
                 {
                     Errorlog.WriteError("YardiService", "StartYardiServer", ex.Message, ex);
                 }               
@@ -275,7 +273,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
+                if (ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
                 {
                     Errorlog.WriteError("YardiService", "StartYardiServer", ex.Message, ex);
                 }            
@@ -329,7 +327,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString().ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
+                if (ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
                 {
                     Errorlog.WriteError("ivr", "StartIVRServer", ex.Message, ex);
                 }            
@@ -363,7 +361,7 @@ namespace GarvaRen
                     //Receive length of incomming message
                     int recvLength = ((Socket)handler).Receive(lip);
 
-                    Int32 len = (((int)lip[3]) + (((int)lip[2]) << 8) + (((int)lip[1]) << 16) + (((int)lip[0]) * 16777216));
+                    Int32 len = lip[3] + (lip[2] << 8) + (lip[1] << 16) + (lip[0] * 16777216);
                     Int32 rec_length = len - 4;
                     if (rec_length < 0)
                     {
@@ -399,23 +397,23 @@ namespace GarvaRen
                     Int32 lenVal = byData.Length + 4;
 
 
-                    lip[0] = Convert.ToByte((Int32)lenVal / (Int32)16777216);
+                    lip[0] = Convert.ToByte(lenVal / 16777216);
 
-                    lenVal = lenVal - ((Int32)lip[0] * 16777216);
+                    lenVal = lenVal - (lip[0] * 16777216);
 
-                    lip[1] = Convert.ToByte((Int32)lenVal / (Int32)65536);
+                    lip[1] = Convert.ToByte(lenVal / 65536);
 
-                    lenVal = lenVal - ((Int32)lip[1] * 65536);
+                    lenVal = lenVal - (lip[1] * 65536);
 
-                    lip[2] = Convert.ToByte((Int32)lenVal / (Int32)256);
+                    lip[2] = Convert.ToByte(lenVal / 256);
 
-                    lenVal = lenVal - ((Int32)lip[2] * 256);
+                    lenVal = lenVal - (lip[2] * 256);
 
-                    lip[3] = Convert.ToByte((Int32)lenVal);
+                    lip[3] = Convert.ToByte(lenVal);
 
-                    int lngthBy = ((Socket)handler).Send(lip);
+                    ((Socket)handler).Send(lip);
 
-                    int lngth = ((Socket)handler).Send(byData);
+                    ((Socket)handler).Send(byData);
 
 
 
