@@ -32,7 +32,7 @@ namespace GarvaRen
             this.btnDisconnect = new System.Windows.Forms.Button();
             this.btnHide = new System.Windows.Forms.Button();
             this.ntBelmeRixService = new System.Windows.Forms.NotifyIcon(this.components);
-            this.timer1_quickmar = new System.Windows.Forms.Timer(this.components);
+            this.timer_QuickMar = new System.Windows.Forms.Timer(this.components);
             this.timer_DrugPriceUpdate = new System.Windows.Forms.Timer(this.components);
             this.timer_Automation_Parata = new System.Windows.Forms.Timer(this.components);
             this.timer_Nexiptel = new System.Windows.Forms.Timer(this.components);
@@ -147,8 +147,8 @@ namespace GarvaRen
             // 
             // timers: the listeners' timers are enabled by the Load handler from the settings
             // 
-            this.timer1_quickmar.Interval = 5000;
-            this.timer1_quickmar.Tick += new System.EventHandler(this.timer1_quickmar_Tick);
+            this.timer_QuickMar.Interval = 5000;
+            this.timer_QuickMar.Tick += new System.EventHandler(this.timer_QuickMar_Tick);
             this.timer_DrugPriceUpdate.Interval = 1200000;
             this.timer_DrugPriceUpdate.Tick += new System.EventHandler(this.timer_DrugPriceUpdate_Tick);
             this.timer_Automation_Parata.Interval = 5000;
@@ -207,7 +207,7 @@ namespace GarvaRen
         private System.Windows.Forms.Button btnDisconnect;
         private System.Windows.Forms.Button btnHide;
         private System.Windows.Forms.NotifyIcon ntBelmeRixService;
-        private System.Windows.Forms.Timer timer1_quickmar;
+        private System.Windows.Forms.Timer timer_QuickMar;
         private System.Windows.Forms.Timer timer_DrugPriceUpdate;
         private System.Windows.Forms.Timer timer_Automation_Parata;
         private System.Windows.Forms.Timer timer_Nexiptel;

@@ -41,7 +41,7 @@ namespace GarvaRen
                     ThreadStartServer.IsBackground = true;
                     ThreadStartServer.Start();
                 }
-                setintervalForNexiptel();
+                enableTimerForNexiptel();
                 NexiptelStatus = "Listening at " + NexiptelRecvIP + ":" + NexiptelRecvPortNo;
                 lblNexiptel.Text = NexiptelServiceName + " : " + NexiptelStatus;
             }
@@ -599,7 +599,7 @@ namespace GarvaRen
             }
 
         }
-        private void setintervalForVivid()
+        private void enableTimerForVivid()
         {
             timer_Vivid_Parata.Enabled = IsVividLive;
         }

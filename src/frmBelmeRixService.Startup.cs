@@ -93,11 +93,11 @@ namespace GarvaRen
             timer_ElderMark.Enabled = IsEldermarkLive;
             timer_Yardi.Enabled = IsYardiLive;
             timer_IVR.Enabled = IsIVRActive;
-            setintervalForQuickMar();
-            setintervalForAutomation();
-            setintervalForNexiptel();
-            setintervalForVivid();
-            setintervalForScriptPro();
+            enableTimerForQuickMar();
+            enableTimerForAutomation();
+            enableTimerForNexiptel();
+            enableTimerForVivid();
+            enableTimerForScriptPro();
         }
 
         /// <summary>
@@ -111,16 +111,16 @@ namespace GarvaRen
             }
         }
 
-        private void setintervalForQuickMar()
+        private void enableTimerForQuickMar()
         {
-            timer1_quickmar.Enabled = IsQuickMarLive;
+            timer_QuickMar.Enabled = IsQuickMarLive;
         }
 
         #region ElderMark, Yardi and IVR listeners
 
         private void timer_ElderMark_Tick(object sender, EventArgs e)
         {
-            StartListener(ref lock_Eldermark, ref EldermarkStatus, IsEldermarkLive && ElderMarkRecvIP != "" && ElderMarkRecvPortNo != 0, StartServer, "ElderMark");
+            StartListener(ref lock_Eldermark, ref EldermarkStatus, IsEldermarkLive && ElderMarkRecvIP != "" && ElderMarkRecvPortNo != 0, StartElderMarkServer, "ElderMark");
         }
 
         private void timer_Yardi_Tick(object sender, EventArgs e)
@@ -135,7 +135,7 @@ namespace GarvaRen
         }
 
         /// <summary>
-        /// What timer1_quickmar_Tick does for QuickMar: starts the listener on a background thread
+        /// What timer_QuickMar_Tick does for QuickMar: starts the listener on a background thread
         /// unless it is running or starting. The server's finally block clears status and lock.
         /// </summary>
         private void StartListener(ref bool lockFlag, ref string status, bool canStart, ThreadStart server, string name)
@@ -171,7 +171,7 @@ namespace GarvaRen
         /// <summary>
         /// Reads one HL7 message from ElderMark and answers it as getYardiMessage does.
         /// </summary>
-        private void getMessage(object ElderMarkClientSocket)
+        private void getElderMarkMessage(object ElderMarkClientSocket)
         {
             try
             {
@@ -190,7 +190,7 @@ namespace GarvaRen
             }
             catch (Exception ex)
             {
-                Errorlog.WriteError("ElderMarkService", "getMessage", ex.Message, ex);
+                Errorlog.WriteError("ElderMarkService", "getElderMarkMessage", ex.Message, ex);
             }
             finally
             {

@@ -347,7 +347,7 @@ namespace GarvaRen
 
         #region "Automation AuroMed Robot Parata"
 
-        private void setintervalForAutomation()
+        private void enableTimerForAutomation()
         {
             timer_Automation_Parata.Enabled = IsAutomationLive;
         }
@@ -558,7 +558,7 @@ namespace GarvaRen
                     PostThread.IsBackground = true;
                     PostThread.Start();
                 }
-                setintervalForAutomation();
+                enableTimerForAutomation();
                 AutomationStatus = "Listening at " + AutomationRecvIP + ":" + AutomationRecvPortNo;
                 lblAutomationParata.Text = "Automation" + " - " + AutomationServiceName + " : " + AutomationStatus;
             }
@@ -577,7 +577,7 @@ namespace GarvaRen
         #endregion
 
         #region "Nexiptel"
-        private void setintervalForNexiptel()
+        private void enableTimerForNexiptel()
         {
             timer_Nexiptel.Enabled = IsNexiptelLive;
         }

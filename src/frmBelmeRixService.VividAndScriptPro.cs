@@ -333,7 +333,7 @@ namespace GarvaRen
                     StartThreadLocal.Start();
                 }
 
-                setintervalForVivid();
+                enableTimerForVivid();
                 VividStatus = "Listening at " + VividRecvIP + ":" + VividRecvPortNo;
                 lblVividParata.Text = VividServiceName + " : " + VividStatus;
 
@@ -352,7 +352,7 @@ namespace GarvaRen
         #endregion
 
 
-        private void setintervalForScriptPro()
+        private void enableTimerForScriptPro()
         {
             timer_ScriptPro_Parata.Enabled = IsScriptProLive;
         }
@@ -529,7 +529,7 @@ namespace GarvaRen
                     StartThreadLocal.IsBackground = true;
                     StartThreadLocal.Start();
                 }
-                setintervalForScriptPro();
+                enableTimerForScriptPro();
                 ScriptProStatus = "Listening at " + ScriptProRecvIP + ":" + ScriptProRecvPortNo;
                 lblScriptProParata.Text = ScriptProServiceName + " : " + ScriptProStatus;
             }

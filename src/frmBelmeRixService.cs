@@ -119,7 +119,7 @@ namespace GarvaRen
             }
         }
 
-        private void StartServer()
+        private void StartElderMarkServer()
         {
             TcpListener tcpServ = null;
             try
@@ -144,7 +144,7 @@ namespace GarvaRen
                 while (true)
                 {
                     TcpClient tcpClient = tcpServ.AcceptTcpClient();
-                    Thread threadClient = new Thread(new ParameterizedThreadStart(getMessage));
+                    Thread threadClient = new Thread(new ParameterizedThreadStart(getElderMarkMessage));
                     threadClient.Start(tcpClient);
 
                 }
@@ -153,7 +153,7 @@ namespace GarvaRen
             {
                 if (ex.Message.ToLower().Contains("Only one usage of each socket address".ToLower()) == false)
                 {
-                    Errorlog.WriteError("ElderMarkService", "StartServer", ex.Message, ex);
+                    Errorlog.WriteError("ElderMarkService", "StartElderMarkServer", ex.Message, ex);
                 }            
             }
             finally
@@ -444,7 +444,7 @@ namespace GarvaRen
          
         }
 
-        private void timer1_quickmar_Tick(object sender, EventArgs e)
+        private void timer_QuickMar_Tick(object sender, EventArgs e)
         {
             lblQuickMar.Text = "QuickMar : " + QuickMarStatus ;
 
@@ -470,7 +470,7 @@ namespace GarvaRen
                     
                 }
 
-                setintervalForQuickMar();
+                enableTimerForQuickMar();
             }
             catch(Exception ex)
             {
@@ -482,7 +482,7 @@ namespace GarvaRen
                 QuickMarStatus = "";
                 lock_QuickMar = false;
 
-                Errorlog.WriteError("QuickMar", "timer1_quickmar_Tick", ex.Message, ex);
+                Errorlog.WriteError("QuickMar", "timer_QuickMar_Tick", ex.Message, ex);
             }
         }
 
