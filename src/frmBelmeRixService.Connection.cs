@@ -640,10 +640,10 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
         {
             int CodeLength = 12;
             string BarCode = "";
-            DataTable Today = DB.GetData("select rxprintid,Recordid from rx_process where isnull(barcode,'')='' order by recordid desc");
-            if (Today.Rows.Count > 0)
+            DataTable dtBarcode = DB.GetData("select rxprintid,Recordid from rx_process where isnull(barcode,'')='' order by recordid desc");
+            if (dtBarcode.Rows.Count > 0)
             {
-                foreach (DataRow Dr in Today.Rows)
+                foreach (DataRow Dr in dtBarcode.Rows)
                 {
                     try
                     {
@@ -658,23 +658,22 @@ public partial class frmBelmeRixService : Form, IHLSServiceCallback
 
             DataTable DupBarcode = new DataTable();
             //Update Dup
-            Today = DB.GetData("select barcode,count(barcode) from rx_process group by barcode having count(barcode)>1");
-            if (Today.Rows.Count > 0)
+            dtBarcode = DB.GetData("select barcode,count(barcode) from rx_process group by barcode having count(barcode)>1");
+            if (dtBarcode.Rows.Count > 0)
             {
-                foreach (DataRow Dr in Today.Rows)
+                foreach (DataRow Dr in dtBarcode.Rows)
                 {
                     try
                     {
                         // Dashes are stripped from the lookup value. Barcodes built here never
                         // contain them.
                         DupBarcode = DB.GetData("select Recordid,RxPrintID,Barcode from rx_process where barcode='" + Dr["Barcode"].ToString().Replace("-", "").Trim().Replace("'", "''") + "'");
-                        foreach (DataRow dt in DupBarcode.Rows)
+                        foreach (DataRow drDup in DupBarcode.Rows)
                         {
                             try
                             {
-                                BarCode = "";
-                                BarCode = ("RX" + dt["rxprintid"].ToString().Replace("-", "").Trim()).AddStringToLeft(CodeLength, "0");
-                                DB.GetData("update rx_process set barcode='" + BarCode.Replace("'", "''") + "' where recordid=" + dt["Recordid"].ToString().Trim());
+                                BarCode = ("RX" + drDup["rxprintid"].ToString().Replace("-", "").Trim()).AddStringToLeft(CodeLength, "0");
+                                DB.GetData("update rx_process set barcode='" + BarCode.Replace("'", "''") + "' where recordid=" + drDup["Recordid"].ToString().Trim());
                             }
                             catch { }
                         }
