@@ -164,7 +164,7 @@ namespace GarvaRen.Tests
 
             DataRow row = Rows("select Msg_ID, MsgType, RequestType, Version, AckMessage from rx_automationreceivedmsg").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "P100", "RX", "FILL", "6.6", answer }, row.ItemArray);
-            Assert.Equal("Automation - Parata : Listening at " + Forms.Field(listeners.Form, "AutomationRecvIP") + ":8534", Forms.Text(listeners.Form, "lblAutomationParata"));
+            Assert.Equal("Automation - Parata : Listening at " + Forms.Field(listeners.Form, "AutomationRecvIP") + ":" + Parata, Forms.Text(listeners.Form, "lblAutomationParata"));
         }
 
         [Fact]
@@ -178,7 +178,7 @@ namespace GarvaRen.Tests
 
             DataRow row = Rows("select Msg_ID, MsgType, RequestType, AckMessage from Rx_ScriptProReceivedMsg").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "S100", "RX", "Done", answer }, row.ItemArray);
-            Assert.Equal("ScriptPro : Listening at " + Forms.Field(listeners.Form, "ScriptProRecvIP") + ":8535", Forms.Text(listeners.Form, "lblScriptProParata"));
+            Assert.Equal("ScriptPro : Listening at " + Forms.Field(listeners.Form, "ScriptProRecvIP") + ":" + ScriptPro, Forms.Text(listeners.Form, "lblScriptProParata"));
         }
 
         [Fact]
@@ -236,7 +236,7 @@ namespace GarvaRen.Tests
             }
             Assert.Equal(new[] { 53, 46 }, Rows("select TransID from ttransactions where RefID=" + rxId + " order by RecordID").Rows.Cast<DataRow>().Select(r => (int)r[0]).ToArray());
             Assert.Equal(new object[] { "00071015523", rxId, "done" }, Rows("select NDC, RxID, RequestType from Rx_VividReceivedMsg").Rows[0].ItemArray);
-            Assert.Equal("Vivid : Listening at " + Forms.Field(listeners.Form, "VividRecvIP") + ":8536", Forms.Text(listeners.Form, "lblVividParata"));
+            Assert.Equal("Vivid : Listening at " + Forms.Field(listeners.Form, "VividRecvIP") + ":" + Vivid, Forms.Text(listeners.Form, "lblVividParata"));
         }
     }
 }
